@@ -1658,7 +1658,7 @@ BuildCulvertMetadata(Culvert culvert)
     };
 
     // Two culverts with the same Name produce the same outer key.
-    string identifier = culvert.Name + "_metadataKey";
+    string identifier = culvert.Name + "_Metadata";
     var charData = new Dictionary<string, Dictionary<string, string>>
     {
         { identifier, culvertData }
@@ -2649,7 +2649,7 @@ public static void PrepareGeometry(Culvert culvert, Transaction tr, Editor ed, b
         // Z × direction turns the plan direction 90° counterclockwise. Example: a direction of +X
         // gives a normal of +Y.
         Vector3d line2Dir = zAxis.CrossProduct(line1Dir);
-        Vector3d normal = line2Dir.GetNormal();
+        Vector3d normalDir = line2Dir.GetNormal();
 
         // Σταθμός (αν υπάρχει alignment, αλλιώς "0+000.000")
         string st = (culvert.Entities.Alignment != null)
@@ -2672,7 +2672,7 @@ public static void PrepareGeometry(Culvert culvert, Transaction tr, Editor ed, b
         culvert.Geometry.SkewOut = skew;
 
         culvert.Entities.CulvertVector = line1Dir;
-        culvert.Entities.NormalVector = normal;
+        culvert.Entities.NormalVector = normalDir;
         // The local reference direction is +Y turned by −SkewOut. RotateAndMoveCulvertManual
         // starts its rotation from it.
         culvert.Entities.DummyVector = CulvertHelpers.RotateVectorByAngle(Vector3d.YAxis, -culvert.Geometry.SkewOut);

@@ -97,11 +97,11 @@ namespace CulvertBuilder
                 if (!CulvertHelpers.SetStringValueFromBox(nameBox, culvert, LocalizedStrings.cm(325724032),
                         (c, v) => c.Name = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<int>(cellCountBox, culvert, LocalizedStrings.cm(325723945),
-                        (c, v) => c.Geometry.Count = v)) return;
+                        (c, v) => c.Geometry.Cells = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(boxHeightText, culvert, LocalizedStrings.cm(325724099),
-                        (c, v) => c.Geometry.Span = v)) return;
+                        (c, v) => c.Geometry.Width = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(boxWidthBox, culvert, LocalizedStrings.cm(325724111),
-                        (c, v) => c.Geometry.Height = v)) return;
+                        (c, v) => c.Geometry.Rise = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(sideWallBox, culvert, LocalizedStrings.cm(325716476),
                         (c, v) => c.Thickness.Tw_ext = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(cellGapBox, culvert, LocalizedStrings.cm(325716442),
@@ -116,12 +116,12 @@ namespace CulvertBuilder
                 // The count is read before the type is switched, so a count that fails to parse
                 // returns with the culvert's previous type still in place.
                 if (!CulvertHelpers.SetValueFromBox<int>(cellCountBox, culvert, LocalizedStrings.cm(325723945),
-                        (c, v) => c.Geometry.Count = v)) return;
+                        (c, v) => c.Geometry.Cells = v)) return;
 
                 culvert.Type = Culvert.CulvertType.Pipe;
 
                 if (!CulvertHelpers.SetValueFromBox<double>(diameterBox, culvert, LocalizedStrings.cm(325730133),
-                        (c, v) => c.Geometry.Diameter = v)) return;
+                        (c, v) => c.Geometry.Diameter = v / 1000.0)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(manningText, culvert, LocalizedStrings.cm(325716335),
                         (c, v) => c.Thickness.Ts_pipe = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(pipeCountText, culvert, LocalizedStrings.cm(325716290),
@@ -157,11 +157,11 @@ namespace CulvertBuilder
             if (basicPrepRadio.Checked)
             {
                 if (!CulvertHelpers.SetValueFromBox<double>(bevelText, culvert, LocalizedStrings.cm(325716900),
-                        (c, v) => c.Geometry.Station = v)) return;
+                        (c, v) => c.Geometry.TotalLength = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(bottomLevelBox, culvert, LocalizedStrings.cm(325723957),
-                        (c, v) => c.Geometry.Elevation = v)) return;
+                        (c, v) => c.Elevation.DSIL = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(sideSlopeText, culvert, LocalizedStrings.cm(325723966),
-                        (c, v) => c.Geometry.Offset = v)) return;
+                        (c, v) => c.Elevation.USIL = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(leftSlopeLengthBox, culvert, LocalizedStrings.cm(325716923),
                         (c, v) => c.Wall.DSRightWallLength = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(flowText, culvert, LocalizedStrings.cm(325716892),

@@ -452,7 +452,7 @@ namespace CulvertBuilder
             {
                 using var request = new HttpRequestMessage(HttpMethod.Head, "https://www.gstatic.com/generate_204");
                 request.Headers.UserAgent.ParseAdd("CulvertBuilder/1.5");
-                response = _httpClient.Send(request);
+                response = _httpClient.SendAsync(request).GetAwaiter().GetResult();
                 DateTimeOffset? date = response.Headers.Date;
                 if (date.HasValue) return date.Value.UtcDateTime;
             }
@@ -819,6 +819,7 @@ namespace CulvertBuilder
             Enterprise = 2,
             Trial = 3,
             Unlicensed = 4,
+            None = 5,
         }
     }
 }

@@ -16,4 +16,30 @@ internal sealed class ResourceAccessor {
     [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
     internal ResourceAccessor() {
     }
+    
+    /// <summary>
+    ///   Returns the cached ResourceManager instance used by this class.
+    /// </summary>
+    internal static global::System.Resources.ResourceManager ResourceManager {
+        get {
+            if (object.ReferenceEquals(resourceMan, null)) {
+                resourceMan = new global::System.Resources.ResourceManager("CulvertBuilder.ResourceAccessor", typeof(ResourceAccessor).Assembly);
+            }
+            return resourceMan;
+        }
+    }
+    
+    internal static global::System.Drawing.Bitmap Culvert_Small() => GetBitmap("Culvert_Small");
+    internal static global::System.Drawing.Bitmap Culvert_Large() => GetBitmap("Culvert_Large");
+    internal static global::System.Drawing.Bitmap Multi_Small() => GetBitmap("Multi_Small");
+    internal static global::System.Drawing.Bitmap Multi_Large() => GetBitmap("Multi_Large");
+    internal static global::System.Drawing.Bitmap Style_Small() => GetBitmap("Style_Small");
+    internal static global::System.Drawing.Bitmap Style_Large() => GetBitmap("Style_Large");
+    internal static global::System.Drawing.Bitmap Help_Small() => GetBitmap("Help_Small");
+    internal static global::System.Drawing.Bitmap Help_Large() => GetBitmap("Help_Large");
+    internal static global::System.Drawing.Bitmap info_Small() => GetBitmap("info_Small");
+    internal static global::System.Drawing.Bitmap info_Large() => GetBitmap("info_Large");
+    
+    private static global::System.Drawing.Bitmap GetBitmap(string name) =>
+        (global::System.Drawing.Bitmap)ResourceManager.GetObject(name, resourceCulture);
 }

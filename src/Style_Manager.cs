@@ -54,7 +54,7 @@ namespace CulvertBuilder
         /// Full field set for leader labels. SetLayout drops any saved or remembered field that is
         /// not in this list, so a name must be added here before it can appear on the leader tab.
         /// </summary>
-        private static readonly string[] DefaultAvailableFields =
+        internal static readonly string[] DefaultAvailableFields =
         {
             "size",
             "width",
@@ -75,7 +75,7 @@ namespace CulvertBuilder
         /// Full column set for the table tab. It has columns the leader list lacks, such as angle,
         /// cover and the areas, and SetTableLayout filters saved columns against it the same way.
         /// </summary>
-        private static readonly string[] DefaultTableAvailableFields =
+        internal static readonly string[] DefaultTableAvailableFields =
         {
             "size",
             "width",
@@ -667,7 +667,7 @@ namespace CulvertBuilder
         /// so C1_Metadata gives C1. Names compare ignoring case and the first entity found for a
         /// name wins, so one entity may carry several culverts, but each name maps to one entity.
         /// </summary>
-        private static Dictionary<string, Entity> FindCulvertCarriers(BlockTableRecord space, Transaction tr)
+        internal static Dictionary<string, Entity> FindCulvertCarriers(BlockTableRecord space, Transaction tr)
         {
             Dictionary<string, Entity> carriers = new Dictionary<string, Entity>(StringComparer.OrdinalIgnoreCase);
             foreach (ObjectId id in space)
@@ -704,7 +704,7 @@ namespace CulvertBuilder
         /// dropped, while A=b=c gives key A and value b=c. Keys ignore case, and a later duplicate
         /// key overwrites an earlier one.
         /// </summary>
-        private static Dictionary<string, string> ParseMetadata(ResultBuffer data)
+        internal static Dictionary<string, string> ParseMetadata(ResultBuffer data)
         {
             Dictionary<string, string> metadata = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (data == null)
@@ -801,7 +801,7 @@ namespace CulvertBuilder
         /// Handles are parsed as hexadecimal, so 2A3F becomes 10815, and looked up without creating
         /// an id. Blank, malformed or unknown handles all return ObjectId.Null instead of throwing.
         /// </summary>
-        private static ObjectId ResolveHandle(Database database, Transaction tr, string handle)
+        internal static ObjectId ResolveHandle(Database database, Transaction tr, string handle)
         {
             try
             {
@@ -1371,7 +1371,7 @@ namespace CulvertBuilder
         /// Reads the table columns in stored order. A missing dictionary, key or data gives an
         /// empty list, which LoadTableLayoutFromDrawing treats as no saved table layout.
         /// </summary>
-        private static List<string> LoadSavedTableLayoutFromDatabase_SchemaAware(Database database, Transaction transaction)
+        internal static List<string> LoadSavedTableLayoutFromDatabase_SchemaAware(Database database, Transaction transaction)
         {
             List<string> layout = new List<string>();
             if (database == null || transaction == null)
