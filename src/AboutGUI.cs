@@ -198,6 +198,31 @@ namespace CulvertBuilder
             label.Text = text ?? string.Empty;
         }
 
+        /// <summary>
+        /// Fills the labels from the plug-in's assembly attributes and the licence file: name,
+        /// version, build date and owner, this machine's id, the licence tier with its expiry,
+        /// and the support contact.
+        /// </summary>
+        private void LoadAssemblyMetadata()
+        {
+            Assembly assembly = typeof(AboutGUI).Assembly;
+            string copyright = assembly.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright;
+            string licenseType = LicenseManager.GetLicenseTypeFromLicenseFile();
+            DateTime expiry = LicenseManager.GetExpiryFromLicenseFile();
+
+            SetLabelText(labelProductName, assembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? assembly.GetName().Name);
+            SetLabelText(labelProductVersion, "Version " + assembly.GetName().Version);
+            SetLabelText(labelProductCopyright, "Last Compiled " + System.IO.File.GetLastWriteTime(assembly.Location).ToString("yyyy-MM-dd")
+                + ", " + (ExtractTmLabel(copyright) ?? copyright));
+            SetLabelText(labelProductIdentity, "Product Id: " + LicenseManager.GetMachineId());
+            SetLabelText(labelProductLicense, licenseType == null
+                ? "License: none"
+                : "License: " + licenseType + (expiry == DateTime.MinValue ? string.Empty : ", expires " + expiry.ToLocalTime().ToString("yyyy-MM-dd HH:mm")));
+            SetLabelText(labelProductSupport, "Support: " + ExtractDescriptionValue(assembly, "Support"));
+            SetLabelText(linkLabelAssemblyDescription, new Uri(LicenseManager.PurchaseUrl).Host);
+            SetLabelText(buttonLicense, licenseType == null ? "Activate License" : "Update License");
+        }
+
         private void ButtonOK_Click(object sender, EventArgs e) => Close();
         private void ButtonLicense_Click(object sender, EventArgs e)
         {

@@ -37,8 +37,9 @@ namespace CulvertBuilder
         {
             // The limit is compared with the number of listed names before any input is read. With
             // licenseLimit 3 and three names listed, the handler stops here even when the entered
-            // name is already in the list.
-            if (CreatedCulvertsList.Items.Count >= licenseLimit)
+            // name is already in the list. Change Parameters (deleteButton) rebuilds a listed
+            // culvert in place, so the limit does not apply to it.
+            if (sender != deleteButton && CreatedCulvertsList.Items.Count >= licenseLimit)
             {
                 // A limit of zero selects a separate message; any other limit is placed between
                 // two text pieces, so a limit of 5 produces a message built around "5".
