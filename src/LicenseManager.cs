@@ -144,9 +144,9 @@ namespace CulvertBuilder
                 }
 
                 string key = keyLine.Substring(4).Trim();
-                string storedMachine = machineLine.Substring(11).Trim();
-                string typeText = typeLine.Substring(13).Trim();
-                if (!TryParseExpiry(expiryLine.Substring(11).Trim(), out DateTime expiry))
+                string storedMachine = machineLine.Substring(8).Trim();
+                string typeText = typeLine.Substring(5).Trim();
+                if (!TryParseExpiry(expiryLine.Substring(7).Trim(), out DateTime expiry))
                 {
                     WriteEditorMessage("Invalid license format");
                     return false;
@@ -250,7 +250,7 @@ namespace CulvertBuilder
                 string expiryLine = plain.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
                     .FirstOrDefault(l => l.StartsWith("EXPIRY:"));
                 if (expiryLine == null) return DateTime.MinValue;
-                return TryParseExpiry(expiryLine.Substring(11).Trim(), out DateTime exp) ? exp : DateTime.MinValue;
+                return TryParseExpiry(expiryLine.Substring(7).Trim(), out DateTime exp) ? exp : DateTime.MinValue;
             }
             catch { return DateTime.MinValue; }
         }
@@ -266,7 +266,7 @@ namespace CulvertBuilder
                 string plain = Decrypt(File.ReadAllText(_licenseFile));
                 string typeLine = plain.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
                     .FirstOrDefault(l => l.StartsWith("TYPE:"));
-                return typeLine != null ? typeLine.Substring(13).Trim() : null;
+                return typeLine != null ? typeLine.Substring(5).Trim() : null;
             }
             catch { return null; }
         }
@@ -638,8 +638,8 @@ namespace CulvertBuilder
                 string saltLine = lines.FirstOrDefault(l => l.StartsWith("SALT:"));
                 string timeLine = lines.FirstOrDefault(l => l.StartsWith("EXPIRY:"));
                 if (saltLine == null || timeLine == null) return false;
-                string fileSalt = saltLine.Substring(9).Trim();
-                if (!TryParseExpiry(timeLine.Substring(11).Trim(), out DateTime fileTime))
+                string fileSalt = saltLine.Substring(5).Trim();
+                if (!TryParseExpiry(timeLine.Substring(7).Trim(), out DateTime fileTime))
                     return false;
                 if (!found)
                 {
