@@ -1,8 +1,8 @@
 /*
  * Stand-in for the host's API: the entities of Autodesk.AutoCAD.DatabaseServices. Curves (Line,
  * Polyline, Polyline3d and, in Civil, Alignment) are straight segments between their vertices and
- * carry real geometry: length, point at a distance, closest point, plan intersection. A Solid3d is a
- * plain axis-aligned box (or empty) and a Region a planar loop; MLeader, MText and Table hold what
+ * carry real geometry: length, point at a distance, closest point, plan intersection. A Solid3d is
+ * the convex hull of its points and a Region a planar loop; MLeader, MText and Table hold what
  * is set on them. Nothing is drawn.
  */
 using System;
@@ -278,38 +278,31 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Volume { get; }
     }
 
-    /// <summary>A plain stand-in: the solid is one axis-aligned box, or empty.</summary>
+    /// <summary>
+    /// A plain stand-in, not a modelling kernel: the solid is the convex hull of its points (none
+    /// when empty), so it has no holes and a union is the hull of both. Transforms and slices are
+    /// exact on the hull; an intersection clips this hull to the other's extents; a subtraction
+    /// empties this solid when the other's hull holds all of it, and otherwise leaves it as it is.
+    /// </summary>
     public class Solid3d : Entity
     {
-        private bool empty = true;
-        private Point3d min, max;
+        private List<Point3d> points = new List<Point3d>();
 
-        private IEnumerable<Point3d> Corners()
+        private void Fit(IEnumerable<Point3d> newPoints)
         {
-            if (empty) yield break;
-            foreach (double x in new[] { min.X, max.X })
-                foreach (double y in new[] { min.Y, max.Y })
-                    foreach (double z in new[] { min.Z, max.Z })
-                        yield return new Point3d(x, y, z);
-        }
-
-        private void Fit(IEnumerable<Point3d> points)
-        {
-            var list = points.ToList();
-            empty = list.Count == 0;
-            if (empty) return;
-            Extents3d e = Extents3d.Around(list);
-            min = e.MinPoint;
-            max = e.MaxPoint;
+            points = new List<Point3d>();
+            foreach (Point3d p in newPoints)
+                if (!points.Any(q => q.DistanceTo(p) < 1e-9)) points.Add(p);
         }
 
         public void CreateLoftedSolid(Entity[] crossSections, Entity[] guideCurves, Entity pathCurve, LoftOptions options) =>
             Fit(crossSections.OfType<Curve>().SelectMany(c => c.Vertices));
 
+        /// <summary>A frustum along Z about the origin, kept as its bounding box.</summary>
         public void CreateFrustum(double height, double xRadius, double yRadius, double topXRadius)
         {
             double r = Math.Max(Math.Max(xRadius, yRadius), topXRadius);
-            Fit(new[] { new Point3d(-r, -r, -height / 2), new Point3d(r, r, height / 2) });
+            Fit(new[] { -r, r }.SelectMany(x => new[] { -r, r }.SelectMany(y => new[] { -height / 2, height / 2 }.Select(z => new Point3d(x, y, z)))));
         }
 
         public void Extrude(Region region, double height, double taperAngle)
@@ -323,52 +316,115 @@ namespace Autodesk.AutoCAD.DatabaseServices
             switch (operation)
             {
                 case BooleanOperationType.BoolUnite:
-                    Fit(Corners().Concat(solid.Corners()));
+                    Fit(points.Concat(solid.points));
                     break;
                 case BooleanOperationType.BoolIntersect:
-                    if (empty || solid.empty) { empty = true; break; }
-                    var low = new Point3d(Math.Max(min.X, solid.min.X), Math.Max(min.Y, solid.min.Y), Math.Max(min.Z, solid.min.Z));
-                    var high = new Point3d(Math.Min(max.X, solid.max.X), Math.Min(max.Y, solid.max.Y), Math.Min(max.Z, solid.max.Z));
-                    bool overlap = low.X < high.X && low.Y < high.Y && low.Z < high.Z;
-                    Fit(overlap ? new[] { low, high } : new Point3d[0]);
+                    if (solid.points.Count == 0) { points.Clear(); break; }
+                    Extents3d e = solid.GeometricExtents;
+                    foreach (var plane in new[]
+                    {
+                        new Plane(e.MinPoint, Vector3d.XAxis), new Plane(e.MinPoint, Vector3d.YAxis), new Plane(e.MinPoint, Vector3d.ZAxis),
+                        new Plane(e.MaxPoint, -Vector3d.XAxis), new Plane(e.MaxPoint, -Vector3d.YAxis), new Plane(e.MaxPoint, -Vector3d.ZAxis)
+                    })
+                        Clip(plane);
                     break;
                 case BooleanOperationType.BoolSubtract:
-                    if (!empty && !solid.empty && Corners().All(solid.Contains)) empty = true;
+                    var hull = solid.HullPlanes();
+                    if (points.Count > 0 && hull.Count > 0 && points.All(p => hull.All(h => h.SignedDistance(p) >= -1e-9)))
+                        points.Clear();
                     break;
             }
         }
-
-        private bool Contains(Point3d p) =>
-            !empty && p.X >= min.X - 1e-9 && p.X <= max.X + 1e-9 && p.Y >= min.Y - 1e-9 && p.Y <= max.Y + 1e-9
-            && p.Z >= min.Z - 1e-9 && p.Z <= max.Z + 1e-9;
 
         /// <summary>Keeps the part on the side the plane's normal points to.</summary>
         public Solid3d Slice(Plane plane, bool getNegHalfToo)
         {
-            var corners = Corners().ToList();
-            var kept = corners.Where(c => plane.SignedDistance(c) >= -1e-9).ToList();
-            for (int i = 0; i < corners.Count; i++)
-            {
-                for (int j = i + 1; j < corners.Count; j++)
-                {
-                    int differing = (corners[i].X != corners[j].X ? 1 : 0) + (corners[i].Y != corners[j].Y ? 1 : 0) + (corners[i].Z != corners[j].Z ? 1 : 0);
-                    double a = plane.SignedDistance(corners[i]), b = plane.SignedDistance(corners[j]);
-                    if (differing == 1 && a * b < 0)
-                        kept.Add(corners[i] + a / (a - b) * (corners[j] - corners[i]));
-                }
-            }
-            Fit(kept);
+            Clip(plane);
             return null;
         }
 
-        public Solid3dMassProperties MassProperties =>
-            new Solid3dMassProperties(empty ? 0 : (max.X - min.X) * (max.Y - min.Y) * (max.Z - min.Z));
+        /// <summary>
+        /// The kept corners and the corners of the cut face: the crossings of the hull with the
+        /// plane, of which only those on their own convex outline are kept.
+        /// </summary>
+        private void Clip(Plane plane)
+        {
+            var kept = points.Where(p => plane.SignedDistance(p) >= -1e-9).ToList();
+            var crossings = new List<Point3d>();
+            foreach (Point3d a in points)
+            {
+                foreach (Point3d b in points)
+                {
+                    double da = plane.SignedDistance(a), db = plane.SignedDistance(b);
+                    if (da > 1e-9 && db < -1e-9) crossings.Add(a + da / (da - db) * (b - a));
+                }
+            }
+            Vector3d n = plane.Normal;
+            Vector3d u = (Math.Abs(n.X) < 0.9 ? Vector3d.XAxis : Vector3d.YAxis).CrossProduct(n).GetNormal();
+            Vector3d v = n.CrossProduct(u);
+            Fit(kept.Concat(Outline(crossings, p => (p - Point3d.Origin).DotProduct(u), p => (p - Point3d.Origin).DotProduct(v))));
+        }
+
+        /// <summary>The corners of the convex outline of coplanar points (monotone chain).</summary>
+        private static IEnumerable<Point3d> Outline(List<Point3d> coplanar, Func<Point3d, double> x, Func<Point3d, double> y)
+        {
+            var sorted = coplanar.OrderBy(x).ThenBy(y).ToList();
+            if (sorted.Count < 3) return sorted;
+            double Turn(Point3d o, Point3d a, Point3d b) => (x(a) - x(o)) * (y(b) - y(o)) - (y(a) - y(o)) * (x(b) - x(o));
+            var hull = new List<Point3d>();
+            foreach (var pass in new[] { sorted, Enumerable.Reverse(sorted).ToList() })
+            {
+                int start = hull.Count;
+                foreach (Point3d p in pass)
+                {
+                    while (hull.Count >= start + 2 && Turn(hull[hull.Count - 2], hull[hull.Count - 1], p) <= 1e-12) hull.RemoveAt(hull.Count - 1);
+                    hull.Add(p);
+                }
+                hull.RemoveAt(hull.Count - 1);
+            }
+            return hull;
+        }
+
+        /// <summary>The planes of the hull's faces, facing inward (none for a flat or empty hull).</summary>
+        private List<Plane> HullPlanes()
+        {
+            var planes = new List<Plane>();
+            for (int i = 0; i < points.Count; i++)
+                for (int j = i + 1; j < points.Count; j++)
+                    for (int k = j + 1; k < points.Count; k++)
+                    {
+                        Vector3d n = (points[j] - points[i]).CrossProduct(points[k] - points[i]);
+                        if (n.Length < 1e-9) continue;
+                        var plane = new Plane(points[i], n);
+                        if (points.All(p => plane.SignedDistance(p) >= -1e-7)) planes.Add(plane);
+                        else if (points.All(p => plane.SignedDistance(p) <= 1e-7)) planes.Add(new Plane(points[i], -n));
+                    }
+            return planes.Count >= 4 ? planes : new List<Plane>();
+        }
+
+        /// <summary>The volume of the hull's extents (0 when empty).</summary>
+        public Solid3dMassProperties MassProperties
+        {
+            get
+            {
+                if (points.Count == 0) return new Solid3dMassProperties(0);
+                Extents3d e = GeometricExtents;
+                return new Solid3dMassProperties((e.MaxPoint.X - e.MinPoint.X) * (e.MaxPoint.Y - e.MinPoint.Y) * (e.MaxPoint.Z - e.MinPoint.Z));
+            }
+        }
 
         public Solid3d[] SeparateBody() => new[] { (Solid3d)Clone() };
 
-        public override Extents3d GeometricExtents => Extents3d.Around(Corners());
+        public override Extents3d GeometricExtents => Extents3d.Around(points);
 
-        public override void TransformBy(Matrix3d transform) => Fit(Corners().Select(c => c.TransformBy(transform)).ToList());
+        public override void TransformBy(Matrix3d transform) => points = points.Select(p => p.TransformBy(transform)).ToList();
+
+        public override object Clone()
+        {
+            var copy = (Solid3d)base.Clone();
+            copy.points = new List<Point3d>(points);
+            return copy;
+        }
     }
 
     public class MText : Entity

@@ -19,12 +19,16 @@ using Autodesk.Civil.DatabaseServices;
 using CulvertBuilder;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
+// One host, one UI thread: the tests run one after the other.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CulvertBuilder.Tests
 {
     internal static class Host
     {
         private static readonly Control invoker;
         private static readonly Queue<string> answers = new Queue<string>();
+        private static readonly List<(Type Type, Action<Form> Handle)> dialogs = new List<(Type, Action<Form>)>();
 
         public static readonly StringWriter Output = new StringWriter();
         public static readonly List<string> Messages = new List<string>();
@@ -72,6 +76,7 @@ namespace CulvertBuilder.Tests
         public static Document NewDrawing()
         {
             answers.Clear();
+            dialogs.Clear();
             Messages.Clear();
             Output.GetStringBuilder().Clear();
             return Application.DocumentManager.Add("acad.dwt");
@@ -82,11 +87,34 @@ namespace CulvertBuilder.Tests
             foreach (string line in lines) answers.Enqueue(line);
         }
 
+        /// <summary>The next time a T opens, handle runs on it (once).</summary>
+        public static void OnDialog<T>(Action<T> handle) where T : Form =>
+            dialogs.Add((typeof(T), form => handle((T)form)));
+
+        /// <summary>Keeps the message loop running for a while, so that timers tick.</summary>
+        public static void Pump(int milliseconds)
+        {
+            var until = DateTime.Now.AddMilliseconds(milliseconds);
+            while (DateTime.Now < until)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
         /// <summary>Mono's message box keeps its text in a private field.</summary>
         private static void AnswerMessageBoxes()
         {
             foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList())
             {
+                int handler = dialogs.FindIndex(d => d.Type.IsInstanceOfType(form));
+                if (handler >= 0 && form.Visible)
+                {
+                    Action<Form> handle = dialogs[handler].Handle;
+                    dialogs.RemoveAt(handler);
+                    handle(form);
+                    continue;
+                }
                 if (!form.GetType().FullName.Contains("MessageBox")) continue;
                 FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
                 Messages.Add(text?.GetValue(form) as string ?? form.Text);
