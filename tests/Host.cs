@@ -72,9 +72,13 @@ namespace CulvertBuilder.Tests
             error?.Throw();
         }
 
-        /// <summary>A new drawing, made current; the prompt answers, output and messages are cleared.</summary>
+        /// <summary>
+        /// A new drawing in place of the last one (whose closing closes the culvert window); the
+        /// prompt answers, output and messages are cleared.
+        /// </summary>
         public static Document NewDrawing()
         {
+            Application.DocumentManager.MdiActiveDocument?.CloseAndDiscard();
             answers.Clear();
             dialogs.Clear();
             Messages.Clear();
@@ -130,6 +134,28 @@ namespace CulvertBuilder.Tests
                 tr.Commit();
             }
             return entity.Handle.ToString();
+        }
+
+        /// <summary>Opens the culvert window as the CulvertBuilder command does.</summary>
+        public static GUI CulvertWindow()
+        {
+            new Execute().CulvertCreation();
+            return Open<GUI>();
+        }
+
+        /// <summary>Makes a manual box culvert in the window on a new centre line along Y at x.</summary>
+        public static void BoxCulvert(GUI gui, Document doc, string name, double x, string cells = "2")
+        {
+            Answer(Line(doc, x, 0, 0, x, 40, 0));
+            Click(gui, "pickButton1");
+            Type(gui, "nameBox", name);
+            Type(gui, "cellCountBox", cells);
+            Type(gui, "boxHeightText", "3");
+            Type(gui, "boxWidthBox", "1.5");
+            Type(gui, "bevelText", "20");
+            Type(gui, "bottomLevelBox", "99");
+            Type(gui, "sideSlopeText", "100");
+            Click(gui, "createButton");
         }
 
         public static string Line(Document doc, double x1, double y1, double z1, double x2, double y2, double z2) =>
