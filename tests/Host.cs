@@ -183,6 +183,10 @@ namespace CulvertBuilder.Tests
         public static T Open<T>() where T : Form =>
             System.Windows.Forms.Application.OpenForms.OfType<T>().LastOrDefault();
 
+        /// <summary>The form's controls of type T, at any depth.</summary>
+        public static System.Collections.Generic.IEnumerable<T> Controls<T>(Control parent) where T : Control =>
+            parent.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(Controls<T>(c)));
+
         public static T Field<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
 
