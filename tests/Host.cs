@@ -116,7 +116,8 @@ namespace CulvertBuilder.Tests
                 {
                     Action<Form> handle = dialogs[handler].Handle;
                     dialogs.RemoveAt(handler);
-                    handle(form);
+                    // Run after this tick, so that boxes the handler opens are answered too.
+                    form.BeginInvoke(new Action(() => handle(form)));
                     continue;
                 }
                 if (!form.GetType().FullName.Contains("MessageBox")) continue;
