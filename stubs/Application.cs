@@ -58,6 +58,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         private readonly List<Document> documents = new List<Document>();
         private Document active;
+        private int opened;
 
         public int Count => documents.Count;
 
@@ -80,7 +81,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>Opens a new drawing and makes it current.</summary>
         public Document Add(string templateFileName)
         {
-            var document = new Document(this, "Drawing" + (documents.Count + 1) + ".dwg");
+            var document = new Document(this, "Drawing" + ++opened + ".dwg");
             documents.Add(document);
             DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
             MdiActiveDocument = document;
