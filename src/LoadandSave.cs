@@ -2,7 +2,8 @@
  * Finds model-space entities in the active drawing whose extension dictionary holds an Xrecord
  * under the suffixed key, and yields each one's id, handle and decoded settings. The caller's
  * transaction must belong to the active document's database and must stay open while results are
- * pulled, because objects are opened lazily.
+ * pulled, because objects are opened lazily. The culvert window saves, lists and deletes culverts
+ * through the same records: one per culvert, on the first entity it drew.
  */
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
