@@ -11,17 +11,9 @@ using Autodesk.AutoCAD.EditorInput;
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public class DocumentCollectionEventArgs : EventArgs
-    {
-        public DocumentCollectionEventArgs(Document document) { Document = document; }
-        public Document Document { get; }
-    }
+    public class DocumentCollectionEventArgs : EventArgs { }
 
-    public class DocumentDestroyedEventArgs : EventArgs
-    {
-        public DocumentDestroyedEventArgs(string fileName) { FileName = fileName; }
-        public string FileName { get; }
-    }
+    public class DocumentDestroyedEventArgs : EventArgs { }
 
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
 
@@ -60,8 +52,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         private Document active;
         private int opened;
 
-        public int Count => documents.Count;
-
         public Document MdiActiveDocument
         {
             get => active;
@@ -69,7 +59,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             {
                 if (value == active || value == null || !documents.Contains(value)) return;
                 active = value;
-                DocumentBecameCurrent?.Invoke(this, new DocumentCollectionEventArgs(value));
+                DocumentBecameCurrent?.Invoke(this, new DocumentCollectionEventArgs());
             }
         }
 
@@ -83,7 +73,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var document = new Document(this, "Drawing" + ++opened + ".dwg");
             documents.Add(document);
-            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
+            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs());
             MdiActiveDocument = document;
             return document;
         }
@@ -91,14 +81,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal void Close(Document document)
         {
             if (!documents.Contains(document)) return;
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
+            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs());
             documents.Remove(document);
             if (active == document)
             {
                 active = null;
                 if (documents.Count > 0) MdiActiveDocument = documents[documents.Count - 1];
             }
-            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(document.Name));
+            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs());
         }
     }
 

@@ -52,12 +52,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + handle + ")";
     }
 
-    public class ObjectErasedEventArgs : EventArgs
-    {
-        public ObjectErasedEventArgs(DBObject dbo, bool erased) { DBObject = dbo; Erased = erased; }
-        public DBObject DBObject { get; }
-        public bool Erased { get; }
-    }
+    public class ObjectErasedEventArgs : EventArgs { }
 
     public delegate void ObjectErasedEventHandler(object sender, ObjectErasedEventArgs e);
 
@@ -117,8 +112,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal void RecordUndo(Action undo) => TransactionManager.TopTransaction?.AddUndo(undo);
 
-        internal void RaiseErased(DBObject obj, bool erased) =>
-            ObjectErased?.Invoke(this, new ObjectErasedEventArgs(obj, erased));
+        internal void RaiseErased() => ObjectErased?.Invoke(this, new ObjectErasedEventArgs());
     }
 
     public class TransactionManager
@@ -129,7 +123,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database database) { this.database = database; }
 
         public Transaction TopTransaction => open.Count == 0 ? null : open[open.Count - 1];
-        public int NumberOfActiveTransactions => open.Count;
 
         public Transaction StartTransaction()
         {
@@ -223,8 +216,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (erased == erasing || Database == null) return;
             Database db = Database;
             erased = erasing;
-            db.RecordUndo(() => { erased = !erasing; db.RaiseErased(this, !erasing); });
-            db.RaiseErased(this, erasing);
+            db.RecordUndo(() => { erased = !erasing; db.RaiseErased(); });
+            db.RaiseErased();
         }
 
         /// <summary>A copy that belongs to no database.</summary>
@@ -259,8 +252,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<DBDictionaryEntry> entries = new List<DBDictionaryEntry>();
 
-        public int Count => entries.Count;
-
         public bool Contains(string entryName) => IndexOf(entryName) >= 0;
 
         public ObjectId GetAt(string entryName)
@@ -286,15 +277,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 entries.Add(entry);
             }
             return id;
-        }
-
-        public void Remove(string key)
-        {
-            int i = IndexOf(key);
-            if (i < 0) return;
-            DBDictionaryEntry old = entries[i];
-            entries.RemoveAt(i);
-            Database?.RecordUndo(() => entries.Insert(Math.Min(i, entries.Count), old));
         }
 
         private void Unlink(DBObject value) =>

@@ -174,7 +174,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public bool Closed { get; set; }
         public double ConstantWidth { get; set; }
-        public int NumberOfVertices => points.Count;
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) =>
             points.Insert(index, pt);

@@ -29,7 +29,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
 
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
@@ -58,7 +57,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
 
         public static Vector3d operator -(Vector3d v) => new Vector3d(-v.X, -v.Y, -v.Z);
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator *(double s, Vector3d v) => new Vector3d(s * v.X, s * v.Y, s * v.Z);
         public static Vector3d operator *(Vector3d v, double s) => s * v;
@@ -76,8 +74,6 @@ namespace Autodesk.AutoCAD.Geometry
         private Matrix3d(double[] values) { m = values; }
 
         private double[] Values => m ?? new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0 };
-
-        public static Matrix3d Identity => new Matrix3d(null);
 
         public static Matrix3d Displacement(Vector3d v) =>
             new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z });
@@ -151,7 +147,7 @@ namespace Autodesk.AutoCAD.Geometry
         private readonly List<Point3d> items = new List<Point3d>();
 
         public int Count => items.Count;
-        public Point3d this[int index] { get => items[index]; set => items[index] = value; }
+        public Point3d this[int index] => items[index];
         public int Add(Point3d value) { items.Add(value); return items.Count - 1; }
 
         public IEnumerator<Point3d> GetEnumerator() => items.GetEnumerator();

@@ -8,7 +8,7 @@ using System.Windows.Input;
 
 namespace Autodesk.Windows
 {
-    public enum RibbonItemSize { Standard, Large }
+    public enum RibbonItemSize { Large }
 
     public static class ComponentManager
     {
