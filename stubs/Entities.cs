@@ -65,9 +65,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)
         {
             if (!(this is Curve a) || !(entityPointer is Curve b)) return;
-            Vector3d n = projectionPlane.Normal;
-            Vector3d u = (Math.Abs(n.X) < 0.9 ? Vector3d.XAxis : Vector3d.YAxis).CrossProduct(n).GetNormal();
-            Vector3d v = n.CrossProduct(u);
+            var (u, v) = projectionPlane.Axes();
             IList<Point3d> pa = a.Vertices, pb = b.Vertices;
             for (int i = 0; i + 1 < pa.Count; i++)
             {
@@ -358,9 +356,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (da > 1e-9 && db < -1e-9) crossings.Add(a + da / (da - db) * (b - a));
                 }
             }
-            Vector3d n = plane.Normal;
-            Vector3d u = (Math.Abs(n.X) < 0.9 ? Vector3d.XAxis : Vector3d.YAxis).CrossProduct(n).GetNormal();
-            Vector3d v = n.CrossProduct(u);
+            var (u, v) = plane.Axes();
             Fit(kept.Concat(Outline(crossings, p => (p - Point3d.Origin).DotProduct(u), p => (p - Point3d.Origin).DotProduct(v))));
         }
 

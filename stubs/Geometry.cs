@@ -140,6 +140,13 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Normal { get; }
 
         internal double SignedDistance(Point3d p) => (p - PointOnPlane).DotProduct(Normal);
+
+        /// <summary>Two unit vectors across the plane, square to each other and to the normal.</summary>
+        internal (Vector3d U, Vector3d V) Axes()
+        {
+            Vector3d u = (Math.Abs(Normal.X) < 0.9 ? Vector3d.XAxis : Vector3d.YAxis).CrossProduct(Normal).GetNormal();
+            return (u, Normal.CrossProduct(u));
+        }
     }
 
     public class Point3dCollection : IEnumerable<Point3d>
