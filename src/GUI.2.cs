@@ -37,9 +37,8 @@ namespace CulvertBuilder
         {
             // The limit is compared with the number of listed names before any input is read. With
             // licenseLimit 3 and three names listed, the handler stops here even when the entered
-            // name is already in the list. Change Parameters (deleteButton) rebuilds a listed
-            // culvert in place, so the limit does not apply to it.
-            if (sender != deleteButton && CreatedCulvertsList.Items.Count >= licenseLimit)
+            // name is already in the list.
+            if (CreatedCulvertsList.Items.Count >= licenseLimit)
             {
                 // A limit of zero selects a separate message; any other limit is placed between
                 // two text pieces, so a limit of 5 produces a message built around "5".
@@ -114,6 +113,8 @@ namespace CulvertBuilder
             }
             else if (pipeRadio.Checked)
             {
+                if (!CulvertHelpers.SetStringValueFromBox(nameBox, culvert, LocalizedStrings.cm(325724032),
+                        (c, v) => c.Name = v)) return;
                 // The count is read before the type is switched, so a count that fails to parse
                 // returns with the culvert's previous type still in place.
                 if (!CulvertHelpers.SetValueFromBox<int>(cellCountBox, culvert, LocalizedStrings.cm(325723945),
@@ -152,9 +153,9 @@ namespace CulvertBuilder
             if (!CulvertHelpers.SetValueFromBox<double>(elevationText, culvert, LocalizedStrings.cm(325716563),
                     (c, v) => c.Thickness.Gap_ext = v)) return;
 
-            // Station, elevation, offset, the four wingwall lengths and skew are read from the
-            // boxes only in manual preparation. In automatic mode the culvert keeps whatever
-            // values it already holds for these fields.
+            // Length, downstream and upstream inverts, the four wingwall lengths and skew are read
+            // from the boxes only in manual preparation. In automatic mode the culvert keeps
+            // whatever values it already holds for these fields.
             if (basicPrepRadio.Checked)
             {
                 if (!CulvertHelpers.SetValueFromBox<double>(bevelText, culvert, LocalizedStrings.cm(325716900),

@@ -13,8 +13,8 @@ namespace CulvertBuilder
         public const string csNoLic = "Invalid License";
         public const string csCmdMsg = "Please open a drawing before running this command.";
         public const string csCmdErr = "\nCulvertBuilder error: ";
-        public const string csWord183 = "\n";
-        public const string csWord177 = "Error: ";
-        public const string csWord3081 = "\n\n";
+        public const string csWord183 = "183";
+        public const string csWord177 = "177";
+        public const string csWord3081 = "3081";
     }
 }

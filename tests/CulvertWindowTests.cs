@@ -93,6 +93,19 @@ namespace CulvertBuilder.Tests
                 Assert.Contains("325723945: \"abc\" is not a valid number.", Host.Messages);
                 Assert.Empty(gui.CreatedCulvertsList.Items);
                 Assert.Empty(Host.Entities(doc).OfType<Solid3d>());
+
+                // After a build, a pipe with a blank name is refused as a box is.
+                Host.BoxCulvert(gui, doc, "C1", 0);
+                Host.Messages.Clear();
+                Host.Answer(Host.Line(doc, 30, 0, 0, 30, 40, 0));
+                Host.Click(gui, "pickButton1");
+                Host.Field<System.Windows.Forms.RadioButton>(gui, "pipeRadio").Checked = true;
+                Host.Type(gui, "nameBox", "");
+                Host.Click(gui, "createButton");
+                Host.Pump(300);
+                Assert.Contains("325724032: a value is required.", Host.Messages);
+                Assert.Equal(new object[] { "C1" }, gui.CreatedCulvertsList.Items.Cast<object>());
+                Assert.Single(Host.Entities(doc).OfType<Solid3d>());
             });
         }
 
@@ -110,6 +123,17 @@ namespace CulvertBuilder.Tests
                 Assert.Equal(3, gui.CreatedCulvertsList.Items.Count);
                 Assert.Contains("3257152323325715307", Host.Messages);
                 Assert.Equal(3, Host.Entities(doc).OfType<Solid3d>().Count());
+
+                // Change Parameters on a listed culvert meets the same limit and changes nothing.
+                Host.Messages.Clear();
+                var handles = Host.Entities(doc).Select(e => e.Handle.ToString()).ToList();
+                Host.Field<System.Windows.Forms.CheckBox>(gui, "lockCheck").Checked = true;
+                gui.CreatedCulvertsList.SelectedItem = "C1";
+                Host.Type(gui, "cellCountBox", "3");
+                Host.Click(gui, "deleteButton");
+                Host.Pump(300);
+                Assert.Contains("3257152323325715307", Host.Messages);
+                Assert.Equal(handles, Host.Entities(doc).Select(e => e.Handle.ToString()));
             });
         }
     }
