@@ -134,7 +134,7 @@ namespace CulvertBuilder
             if (tmIndex < 0)
                 return null;
 
-            string after = copyright.Substring(tmIndex + 7).Trim();
+            string after = copyright.Substring(tmIndex + 2).Trim();
             int endIdx = after.IndexOfAny(new[] { '.', '\n', '\r' });
             if (endIdx >= 0)
                 after = after.Substring(0, endIdx).Trim();

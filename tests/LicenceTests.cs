@@ -84,12 +84,13 @@ namespace CulvertBuilder.Tests
             Host.Run(() =>
             {
                 Host.NewDrawing();
-                string name = null, version = null, identity = null, licence = null, eula = null;
+                string name = null, version = null, copyright = null, identity = null, licence = null, eula = null;
                 bool licenceDialog = false;
                 Host.OnDialog<AboutGUI>(about =>
                 {
                     name = Host.Field<Label>(about, "labelProductName").Text;
                     version = Host.Field<Label>(about, "labelProductVersion").Text;
+                    copyright = Host.Field<Label>(about, "labelProductCopyright").Text;
                     identity = Host.Field<Label>(about, "labelProductIdentity").Text;
                     licence = Host.Field<Label>(about, "labelProductLicense").Text;
                     Host.Click(about, "buttonEULA");
@@ -110,6 +111,8 @@ namespace CulvertBuilder.Tests
 
                 Assert.Equal("Culvert Builder", name);
                 Assert.Equal("Version 1.5.0.0", version);
+                // What follows the copyright's TM mark, up to its full stop.
+                Assert.EndsWith(", 2026 Elmevio", copyright);
                 Assert.Equal("Product Id: " + LicenseManager.GetMachineId(), identity);
                 Assert.Equal("License: Trial, expires " + LicenseManager.GetExpiryFromLicenseFile().ToLocalTime().ToString("yyyy-MM-dd HH:mm"), licence);
                 Assert.StartsWith("Culvert Builder — Trial\n", eula);
