@@ -176,6 +176,9 @@ namespace CulvertBuilder
                 // Failures go both to the command line and to a message shown through
                 // CulvertHelpers, each with the stack trace.
                 ed.WriteMessage(Text.csCmdErr + e.Message + Text.csWord183 + e.StackTrace);
+                // A window recorded above is closed and the buttons come back, so the next run
+                // opens a new window instead of activating this one.
+                CloseGuiWindow();
                 CulvertHelpers.Show(Text.csWord177 + e.Message + Text.csWord3081 + e.StackTrace);
             }
         }
