@@ -56,6 +56,7 @@ namespace CulvertBuilder
         /// </summary>
         internal static readonly string[] DefaultAvailableFields =
         {
+            "Label",
             "size",
             "width",
             "height",
@@ -1020,7 +1021,7 @@ namespace CulvertBuilder
         /// Rebuilds both leader list boxes. The selected list keeps the caller's order after
         /// dropping blanks, duplicates and names outside allFields; the available list keeps
         /// allFields order minus the selected names. For example, with the defaults, width, foo,
-        /// width, size gives selected width, size and leaves the other eleven fields available. The
+        /// width, size gives selected width, size and leaves the other twelve fields available. The
         /// first selected item is highlighted so the move buttons have a target.
         /// </summary>
         public void SetLayout(IEnumerable<string> selectedLayout, IEnumerable<string> allFields = null)

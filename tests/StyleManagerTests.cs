@@ -77,6 +77,32 @@ namespace CulvertBuilder.Tests
         }
 
         [Fact]
+        public void ApplyPutsASavedLabelAtItsPlaceInTheDefaultLayout()
+        {
+            Host.Run(() =>
+            {
+                var doc = Host.NewDrawing();
+                var gui = Host.CulvertWindow();
+                Host.BoxCulvert(gui, doc, "C1", 0);
+                Entity carrier = Host.Entities(doc).Single(e => e.ExtensionDictionary.IsValid);
+                using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var dictionary = (DBDictionary)tr.GetObject(carrier.ExtensionDictionary, OpenMode.ForRead);
+                    var record = (Xrecord)tr.GetObject(dictionary.GetAt("C1_Metadata"), OpenMode.ForWrite);
+                    record.Data = new ResultBuffer(record.Data.AsArray()
+                        .Append(new TypedValue((int)DxfCode.ExtendedDataAsciiString, "Label=Bridge 7")).ToArray());
+                    tr.Commit();
+                }
+
+                var manager = Open();
+                Host.Click(manager, "btnLoadLastSelection");
+                manager.Close();
+
+                Assert.StartsWith("Bridge 7\nsize: 2 x 3000 x 1500\n", Host.Entities(doc).OfType<MLeader>().Single().MText.Text);
+            });
+        }
+
+        [Fact]
         public void ApplyWithoutCulvertsOrWithAnErasedLeader()
         {
             Host.Run(() =>
