@@ -2786,12 +2786,11 @@ public static void PrepareGeometry(Culvert culvert, Transaction tr, Editor ed, b
     Point3d lowUr = (dl1d.Z > dl2d.Z) ? ur2c : ur1c;
 
     // Rejects daylight above the road edge and a road-to-daylight drop over 20 on either side. A
-    // drop is the road edge minus the daylight, so the second test compares the negative
-    // differences.
+    // drop is the road edge minus the daylight.
     if (highDl.Z > highUr.Z || lowDl.Z > lowUr.Z)
         throw new System.Exception("The daylight line is above the road edge-line. The program will stop the building process.");
 
-    if (highDl.Z - highUr.Z > 20 || lowDl.Z - lowUr.Z > 20)
+    if (highUr.Z - highDl.Z > 20 || lowUr.Z - lowDl.Z > 20)
         throw new System.Exception("The difference in elevation between the daylight line and the road edge-line is too high. The program will stop the building process.");
 
     // Equal daylight elevations would give zero fall and no upstream side, so building stops.
