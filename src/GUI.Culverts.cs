@@ -98,17 +98,17 @@ namespace CulvertBuilder
                         (c, v) => c.Name = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<int>(cellCountBox, culvert, LocalizedStrings.cm(325723945),
                         (c, v) => c.Geometry.Cells = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(boxHeightText, culvert, LocalizedStrings.cm(325724099),
+                if (!CulvertHelpers.SetValueFromBox<double>(spanBox, culvert, LocalizedStrings.cm(325724099),
                         (c, v) => c.Geometry.Width = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(boxWidthBox, culvert, LocalizedStrings.cm(325724111),
+                if (!CulvertHelpers.SetValueFromBox<double>(riseBox, culvert, LocalizedStrings.cm(325724111),
                         (c, v) => c.Geometry.Rise = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(sideWallBox, culvert, LocalizedStrings.cm(325716476),
                         (c, v) => c.Thickness.Tw_ext = v)) return;
                 if (!CulvertHelpers.SetValueFromBox<double>(cellGapBox, culvert, LocalizedStrings.cm(325716442),
                         (c, v) => c.Thickness.Tw_int = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(pipeLengthText, culvert, LocalizedStrings.cm(325716280),
+                if (!CulvertHelpers.SetValueFromBox<double>(topSlabBox, culvert, LocalizedStrings.cm(325716280),
                         (c, v) => c.Thickness.Ts_top = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(bottomCoverBox, culvert, LocalizedStrings.cm(325716243),
+                if (!CulvertHelpers.SetValueFromBox<double>(bottomSlabBox, culvert, LocalizedStrings.cm(325716243),
                         (c, v) => c.Thickness.Ts_bottom = v)) return;
             }
             else if (pipeRadio.Checked)
@@ -124,33 +124,33 @@ namespace CulvertBuilder
 
                 if (!CulvertHelpers.SetValueFromBox<double>(diameterBox, culvert, LocalizedStrings.cm(325730133),
                         (c, v) => c.Geometry.Diameter = v / 1000.0)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(manningText, culvert, LocalizedStrings.cm(325716335),
+                if (!CulvertHelpers.SetValueFromBox<double>(pipeWallBox, culvert, LocalizedStrings.cm(325716335),
                         (c, v) => c.Thickness.Ts_pipe = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(pipeCountText, culvert, LocalizedStrings.cm(325716290),
+                if (!CulvertHelpers.SetValueFromBox<double>(pipeGapBox, culvert, LocalizedStrings.cm(325716290),
                         (c, v) => c.Thickness.Gap_int = v)) return;
             }
 
             // Wingwall angles and the shared slab, head, key and wall thicknesses are read for
             // both culvert types, after the type-specific values.
-            if (!CulvertHelpers.SetValueFromBox<double>(coverBox, culvert, LocalizedStrings.cm(325716645),
+            if (!CulvertHelpers.SetValueFromBox<double>(dsRightWallAngleBox, culvert, LocalizedStrings.cm(325716645),
                     (c, v) => c.Wall.DSRightWallAngle = v)) return;
-            if (!CulvertHelpers.SetValueFromBox<double>(cutoffBox, culvert, LocalizedStrings.cm(325716615),
+            if (!CulvertHelpers.SetValueFromBox<double>(dsLeftWallAngleBox, culvert, LocalizedStrings.cm(325716615),
                     (c, v) => c.Wall.DSLeftWallAngle = v)) return;
-            if (!CulvertHelpers.SetValueFromBox<double>(apronBox, culvert, LocalizedStrings.cm(325716710),
+            if (!CulvertHelpers.SetValueFromBox<double>(usRightWallAngleBox, culvert, LocalizedStrings.cm(325716710),
                     (c, v) => c.Wall.USRightWallAngle = v)) return;
-            if (!CulvertHelpers.SetValueFromBox<double>(headwallBox, culvert, LocalizedStrings.cm(325716678),
+            if (!CulvertHelpers.SetValueFromBox<double>(usLeftWallAngleBox, culvert, LocalizedStrings.cm(325716678),
                     (c, v) => c.Wall.USLeftWallAngle = v)) return;
-            if (!CulvertHelpers.SetValueFromBox<double>(barWidthBox, culvert, LocalizedStrings.cm(325716519),
+            if (!CulvertHelpers.SetValueFromBox<double>(headwallThicknessBox, culvert, LocalizedStrings.cm(325716519),
                     (c, v) => c.Thickness.Ts_head = v)) return;
-            if (!CulvertHelpers.SetValueFromBox<double>(coverText, culvert, LocalizedStrings.cm(325716481),
+            if (!CulvertHelpers.SetValueFromBox<double>(headwallHeightBox, culvert, LocalizedStrings.cm(325716481),
                     (c, v) => c.Thickness.H_head = v)) return;
-            if (!CulvertHelpers.SetValueFromBox<double>(gradeText, culvert, LocalizedStrings.cm(325716502),
+            if (!CulvertHelpers.SetValueFromBox<double>(keyDepthBox, culvert, LocalizedStrings.cm(325716502),
                     (c, v) => c.Thickness.KeyDepth = v)) return;
-            if (!CulvertHelpers.SetValueFromBox<double>(angleText, culvert, LocalizedStrings.cm(325716582),
+            if (!CulvertHelpers.SetValueFromBox<double>(floorThicknessBox, culvert, LocalizedStrings.cm(325716582),
                     (c, v) => c.Thickness.Ts_floor = v)) return;
-            if (!CulvertHelpers.SetValueFromBox<double>(inletSlopeBox, culvert, LocalizedStrings.cm(325716604),
+            if (!CulvertHelpers.SetValueFromBox<double>(wingWallThicknessBox, culvert, LocalizedStrings.cm(325716604),
                     (c, v) => c.Thickness.Tw_wall = v)) return;
-            if (!CulvertHelpers.SetValueFromBox<double>(elevationText, culvert, LocalizedStrings.cm(325716563),
+            if (!CulvertHelpers.SetValueFromBox<double>(outerGapBox, culvert, LocalizedStrings.cm(325716563),
                     (c, v) => c.Thickness.Gap_ext = v)) return;
 
             // Length, downstream and upstream inverts, the four wingwall lengths and skew are read
@@ -158,21 +158,21 @@ namespace CulvertBuilder
             // whatever values it already holds for these fields.
             if (basicPrepRadio.Checked)
             {
-                if (!CulvertHelpers.SetValueFromBox<double>(bevelText, culvert, LocalizedStrings.cm(325716900),
+                if (!CulvertHelpers.SetValueFromBox<double>(lengthBox, culvert, LocalizedStrings.cm(325716900),
                         (c, v) => c.Geometry.TotalLength = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(bottomLevelBox, culvert, LocalizedStrings.cm(325723957),
+                if (!CulvertHelpers.SetValueFromBox<double>(dsInvertBox, culvert, LocalizedStrings.cm(325723957),
                         (c, v) => c.Elevation.DSIL = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(sideSlopeText, culvert, LocalizedStrings.cm(325723966),
+                if (!CulvertHelpers.SetValueFromBox<double>(usInvertBox, culvert, LocalizedStrings.cm(325723966),
                         (c, v) => c.Elevation.USIL = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(leftSlopeLengthBox, culvert, LocalizedStrings.cm(325716923),
+                if (!CulvertHelpers.SetValueFromBox<double>(dsRightWallLengthBox, culvert, LocalizedStrings.cm(325716923),
                         (c, v) => c.Wall.DSRightWallLength = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(flowText, culvert, LocalizedStrings.cm(325716892),
+                if (!CulvertHelpers.SetValueFromBox<double>(dsLeftWallLengthBox, culvert, LocalizedStrings.cm(325716892),
                         (c, v) => c.Wall.DSLeftWallLength = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(chamferHeightText, culvert, LocalizedStrings.cm(325716990),
+                if (!CulvertHelpers.SetValueFromBox<double>(usRightWallLengthBox, culvert, LocalizedStrings.cm(325716990),
                         (c, v) => c.Wall.USRightWallLength = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(chamferWidthText, culvert, LocalizedStrings.cm(325716769),
+                if (!CulvertHelpers.SetValueFromBox<double>(usLeftWallLengthBox, culvert, LocalizedStrings.cm(325716769),
                         (c, v) => c.Wall.USLeftWallLength = v)) return;
-                if (!CulvertHelpers.SetValueFromBox<double>(elevationBox, culvert, LocalizedStrings.cm(325724332),
+                if (!CulvertHelpers.SetValueFromBox<double>(skewBox, culvert, LocalizedStrings.cm(325724332),
                         (c, v) => c.Geometry.Skew = v)) return;
             }
 
@@ -491,33 +491,33 @@ namespace CulvertBuilder
             // 各テキストボックス・ラベル初期化
             nameBox?.Clear();
             cellCountBox?.Clear();
-            boxHeightText?.Clear();
-            boxWidthBox?.Clear();
+            spanBox?.Clear();
+            riseBox?.Clear();
             diameterBox?.Clear();
-            bevelText?.Clear();
-            bottomLevelBox?.Clear();
-            sideSlopeText?.Clear();
-            elevationBox?.Clear();
-            leftSlopeLengthBox?.Clear();
-            flowText?.Clear();
-            chamferHeightText?.Clear();
-            chamferWidthText?.Clear();
+            lengthBox?.Clear();
+            dsInvertBox?.Clear();
+            usInvertBox?.Clear();
+            skewBox?.Clear();
+            dsRightWallLengthBox?.Clear();
+            dsLeftWallLengthBox?.Clear();
+            usRightWallLengthBox?.Clear();
+            usLeftWallLengthBox?.Clear();
             commentBox?.Clear();
 
             // Thickness defaults are copied into the new culvert and its boxes before the angle
             // and length boxes are filled.
             LoadThicknessIntoInputs();
             // 勾配情報の初期化（既定値をUIに反映）
-            if (coverBox != null) coverBox.Text = FormatInvariant(current.Wall.DSRightWallAngle);
-            if (cutoffBox != null) cutoffBox.Text = FormatInvariant(current.Wall.DSLeftWallAngle);
-            if (apronBox != null) apronBox.Text = FormatInvariant(current.Wall.USRightWallAngle);
-            if (headwallBox != null) headwallBox.Text = FormatInvariant(current.Wall.USLeftWallAngle);
+            if (dsRightWallAngleBox != null) dsRightWallAngleBox.Text = FormatInvariant(current.Wall.DSRightWallAngle);
+            if (dsLeftWallAngleBox != null) dsLeftWallAngleBox.Text = FormatInvariant(current.Wall.DSLeftWallAngle);
+            if (usRightWallAngleBox != null) usRightWallAngleBox.Text = FormatInvariant(current.Wall.USRightWallAngle);
+            if (usLeftWallAngleBox != null) usLeftWallAngleBox.Text = FormatInvariant(current.Wall.USLeftWallAngle);
 
-            if (leftSlopeLengthBox != null) leftSlopeLengthBox.Text = FormatInvariant(current.Wall.DSRightWallLength);
-            if (flowText != null) flowText.Text = FormatInvariant(current.Wall.DSLeftWallLength);
-            if (chamferHeightText != null) chamferHeightText.Text = FormatInvariant(current.Wall.USRightWallLength);
-            if (chamferWidthText != null) chamferWidthText.Text = FormatInvariant(current.Wall.USLeftWallLength);
-            if (elevationBox != null) elevationBox.Text = FormatInvariant(current.Geometry.Skew);
+            if (dsRightWallLengthBox != null) dsRightWallLengthBox.Text = FormatInvariant(current.Wall.DSRightWallLength);
+            if (dsLeftWallLengthBox != null) dsLeftWallLengthBox.Text = FormatInvariant(current.Wall.DSLeftWallLength);
+            if (usRightWallLengthBox != null) usRightWallLengthBox.Text = FormatInvariant(current.Wall.USRightWallLength);
+            if (usLeftWallLengthBox != null) usLeftWallLengthBox.Text = FormatInvariant(current.Wall.USLeftWallLength);
+            if (skewBox != null) skewBox.Text = FormatInvariant(current.Geometry.Skew);
 
             if (upstreamCheck != null) upstreamCheck.Checked = current.US_Connection;
             if (downstreamCheck != null) downstreamCheck.Checked = current.DS_Connection;
@@ -656,16 +656,16 @@ namespace CulvertBuilder
 
             if (sideWallBox != null) sideWallBox.Text = FormatInvariantText(th.Tw_ext);
             if (cellGapBox != null) cellGapBox.Text = FormatInvariantText(th.Tw_int);
-            if (pipeLengthText != null) pipeLengthText.Text = FormatInvariantText(th.Ts_top);
-            if (bottomCoverBox != null) bottomCoverBox.Text = FormatInvariantText(th.Ts_bottom);
-            if (manningText != null) manningText.Text = FormatInvariantText(th.Ts_pipe);
-            if (angleText != null) angleText.Text = FormatInvariantText(th.Ts_floor);
-            if (barWidthBox != null) barWidthBox.Text = FormatInvariantText(th.Ts_head);
-            if (coverText != null) coverText.Text = FormatInvariantText(th.H_head);
-            if (gradeText != null) gradeText.Text = FormatInvariantText(th.KeyDepth);
-            if (inletSlopeBox != null) inletSlopeBox.Text = FormatInvariantText(th.Tw_wall);
-            if (elevationText != null) elevationText.Text = FormatInvariantText(th.Gap_ext);
-            if (pipeCountText != null) pipeCountText.Text = FormatInvariantText(th.Gap_int);
+            if (topSlabBox != null) topSlabBox.Text = FormatInvariantText(th.Ts_top);
+            if (bottomSlabBox != null) bottomSlabBox.Text = FormatInvariantText(th.Ts_bottom);
+            if (pipeWallBox != null) pipeWallBox.Text = FormatInvariantText(th.Ts_pipe);
+            if (floorThicknessBox != null) floorThicknessBox.Text = FormatInvariantText(th.Ts_floor);
+            if (headwallThicknessBox != null) headwallThicknessBox.Text = FormatInvariantText(th.Ts_head);
+            if (headwallHeightBox != null) headwallHeightBox.Text = FormatInvariantText(th.H_head);
+            if (keyDepthBox != null) keyDepthBox.Text = FormatInvariantText(th.KeyDepth);
+            if (wingWallThicknessBox != null) wingWallThicknessBox.Text = FormatInvariantText(th.Tw_wall);
+            if (outerGapBox != null) outerGapBox.Text = FormatInvariantText(th.Gap_ext);
+            if (pipeGapBox != null) pipeGapBox.Text = FormatInvariantText(th.Gap_int);
         }
 
         /// <summary>
@@ -765,7 +765,7 @@ namespace CulvertBuilder
                 refreshButton.Enabled = false;
                 pickRoadEdge1Button.Enabled = false;
                 pickRoadEdge2Button.Enabled = false;
-                elevationBox.Enabled = true;
+                skewBox.Enabled = true;
             }
             else
             {
@@ -803,10 +803,10 @@ namespace CulvertBuilder
             {
                 chamferGroup.Enabled = false;
                 chamferWidthLabel.Enabled = false;
-                leftSlopeLengthBox.Enabled = false;
-                flowText.Enabled = false;
-                chamferHeightText.Enabled = false;
-                chamferWidthText.Enabled = false;
+                dsRightWallLengthBox.Enabled = false;
+                dsLeftWallLengthBox.Enabled = false;
+                usRightWallLengthBox.Enabled = false;
+                usLeftWallLengthBox.Enabled = false;
                 entitiesGroup.Enabled = true;
                 return;
             }
@@ -815,12 +815,12 @@ namespace CulvertBuilder
             {
                 chamferGroup.Enabled = true;
                 chamferWidthLabel.Enabled = true;
-                leftSlopeLengthBox.Enabled = true;
-                flowText.Enabled = true;
-                chamferHeightText.Enabled = true;
-                chamferWidthText.Enabled = true;
+                dsRightWallLengthBox.Enabled = true;
+                dsLeftWallLengthBox.Enabled = true;
+                usRightWallLengthBox.Enabled = true;
+                usLeftWallLengthBox.Enabled = true;
                 entitiesGroup.Enabled = false;
-                elevationBox.Enabled = true;
+                skewBox.Enabled = true;
             }
         }
 
@@ -835,10 +835,10 @@ namespace CulvertBuilder
                 culvert.PrepMode = Culvert.PreparationMode.Automatic;
                 chamferGroup.Enabled = false;
                 chamferWidthLabel.Enabled = false;
-                leftSlopeLengthBox.Enabled = false;
-                flowText.Enabled = false;
-                chamferHeightText.Enabled = false;
-                chamferWidthText.Enabled = false;
+                dsRightWallLengthBox.Enabled = false;
+                dsLeftWallLengthBox.Enabled = false;
+                usRightWallLengthBox.Enabled = false;
+                usLeftWallLengthBox.Enabled = false;
                 entitiesGroup.Enabled = true;
                 RefreshStatusLabels();
             }
@@ -851,10 +851,10 @@ namespace CulvertBuilder
                 culvert.PrepMode = Culvert.PreparationMode.Manual;
                 chamferGroup.Enabled = true;
                 chamferWidthLabel.Enabled = true;
-                leftSlopeLengthBox.Enabled = true;
-                flowText.Enabled = true;
-                chamferHeightText.Enabled = true;
-                chamferWidthText.Enabled = true;
+                dsRightWallLengthBox.Enabled = true;
+                dsLeftWallLengthBox.Enabled = true;
+                usRightWallLengthBox.Enabled = true;
+                usLeftWallLengthBox.Enabled = true;
                 entitiesGroup.Enabled = false;
                 RefreshStatusLabels();
 

@@ -62,23 +62,23 @@ namespace CulvertBuilder
                 commentBox.Text = loaded.Comment;
 
                 cellCountBox.Text = loaded.Geometry.Cells.ToString(CultureInfo.InvariantCulture);
-                boxHeightText.Text = box ? FormatInvariant(loaded.Geometry.Width) : string.Empty;
-                boxWidthBox.Text = box ? FormatInvariant(loaded.Geometry.Rise) : string.Empty;
+                spanBox.Text = box ? FormatInvariant(loaded.Geometry.Width) : string.Empty;
+                riseBox.Text = box ? FormatInvariant(loaded.Geometry.Rise) : string.Empty;
                 diameterBox.Text = box ? string.Empty : FormatInvariant(loaded.Geometry.Diameter * 1000.0);
                 var boxValues = new (TextBox Box, double Value)[]
                 {
                     (sideWallBox, loaded.Thickness.Tw_ext), (cellGapBox, loaded.Thickness.Tw_int),
-                    (pipeLengthText, loaded.Thickness.Ts_top), (bottomCoverBox, loaded.Thickness.Ts_bottom),
-                    (manningText, loaded.Thickness.Ts_pipe), (pipeCountText, loaded.Thickness.Gap_int),
-                    (coverBox, loaded.Wall.DSRightWallAngle), (cutoffBox, loaded.Wall.DSLeftWallAngle),
-                    (apronBox, loaded.Wall.USRightWallAngle), (headwallBox, loaded.Wall.USLeftWallAngle),
-                    (leftSlopeLengthBox, loaded.Wall.DSRightWallLength), (flowText, loaded.Wall.DSLeftWallLength),
-                    (chamferHeightText, loaded.Wall.USRightWallLength), (chamferWidthText, loaded.Wall.USLeftWallLength),
-                    (barWidthBox, loaded.Thickness.Ts_head), (coverText, loaded.Thickness.H_head),
-                    (gradeText, loaded.Thickness.KeyDepth), (angleText, loaded.Thickness.Ts_floor),
-                    (inletSlopeBox, loaded.Thickness.Tw_wall), (elevationText, loaded.Thickness.Gap_ext),
-                    (bevelText, loaded.Geometry.TotalLength), (bottomLevelBox, loaded.Elevation.DSIL),
-                    (sideSlopeText, loaded.Elevation.USIL), (elevationBox, loaded.Geometry.Skew)
+                    (topSlabBox, loaded.Thickness.Ts_top), (bottomSlabBox, loaded.Thickness.Ts_bottom),
+                    (pipeWallBox, loaded.Thickness.Ts_pipe), (pipeGapBox, loaded.Thickness.Gap_int),
+                    (dsRightWallAngleBox, loaded.Wall.DSRightWallAngle), (dsLeftWallAngleBox, loaded.Wall.DSLeftWallAngle),
+                    (usRightWallAngleBox, loaded.Wall.USRightWallAngle), (usLeftWallAngleBox, loaded.Wall.USLeftWallAngle),
+                    (dsRightWallLengthBox, loaded.Wall.DSRightWallLength), (dsLeftWallLengthBox, loaded.Wall.DSLeftWallLength),
+                    (usRightWallLengthBox, loaded.Wall.USRightWallLength), (usLeftWallLengthBox, loaded.Wall.USLeftWallLength),
+                    (headwallThicknessBox, loaded.Thickness.Ts_head), (headwallHeightBox, loaded.Thickness.H_head),
+                    (keyDepthBox, loaded.Thickness.KeyDepth), (floorThicknessBox, loaded.Thickness.Ts_floor),
+                    (wingWallThicknessBox, loaded.Thickness.Tw_wall), (outerGapBox, loaded.Thickness.Gap_ext),
+                    (lengthBox, loaded.Geometry.TotalLength), (dsInvertBox, loaded.Elevation.DSIL),
+                    (usInvertBox, loaded.Elevation.USIL), (skewBox, loaded.Geometry.Skew)
                 };
                 foreach (var (input, value) in boxValues)
                     input.Text = FormatInvariant(value);

@@ -34,8 +34,8 @@ public partial class GUI : Form {
         // The diameter is entered in millimetres and converted to metres, so 1000 becomes 1.0;
         // wall and gap are used directly in metres.
         var diameter = ReadDouble(diameterBox, 1000) / 1000.0;
-        double wall = ReadDouble(manningText, 0.1);
-        double gap = ReadDouble(pipeCountText, 0.3);
+        double wall = ReadDouble(pipeWallBox, 0.1);
+        double gap = ReadDouble(pipeGapBox, 0.3);
         if (diameter <= 0)
             return;
 
@@ -103,18 +103,18 @@ public partial class GUI : Form {
     /// two invert labels, a length dimension and four level grid lines.
     /// </summary>
     private void DrawBoxCulvert(Graphics e, RectangleF m, Font r, Font labelFont) {
-        var length = ReadDouble(bevelText, 40);
-        var upstreamLevel = ReadDouble(sideSlopeText, 100);
-        var downstreamLevel = ReadDouble(bottomLevelBox, 100.2);
-        // For a box, the section height is boxWidthBox plus pipeLengthText plus bottomCoverBox.
+        var length = ReadDouble(lengthBox, 40);
+        var upstreamLevel = ReadDouble(usInvertBox, 100);
+        var downstreamLevel = ReadDouble(dsInvertBox, 100.2);
+        // For a box, the section height is riseBox plus topSlabBox plus bottomSlabBox.
         // For pipes, it is the outer diameter, the bore in millimetres converted to metres plus
         // two walls.
         var sectionHeight = boxRadio.Checked
-            ? ReadDouble(boxWidthBox, 1) + ReadDouble(pipeLengthText, 0.2) + ReadDouble(bottomCoverBox, 0.2)
-            : ReadDouble(diameterBox, 1000) / 1000.0 + 2.0 * ReadDouble(manningText, 0.1);
-        var headHeight = ReadDouble(coverText, 0.5);
+            ? ReadDouble(riseBox, 1) + ReadDouble(topSlabBox, 0.2) + ReadDouble(bottomSlabBox, 0.2)
+            : ReadDouble(diameterBox, 1000) / 1000.0 + 2.0 * ReadDouble(pipeWallBox, 0.1);
+        var headHeight = ReadDouble(headwallHeightBox, 0.5);
         var scale = default(ScaleContext);
-        var headThickness = ReadDouble(barWidthBox, 0.3);
+        var headThickness = ReadDouble(headwallThicknessBox, 0.3);
         if (length <= 0.0 || sectionHeight <= 0.0)
             return;
 
@@ -202,11 +202,11 @@ public partial class GUI : Form {
         canvas.bounds = m;
         canvas.graphics = e;
         var isBox = boxRadio.Checked;
-        var length = ReadDouble(bevelText, 40);
+        var length = ReadDouble(lengthBox, 40);
         double width;
         if (isBox) {
             var count = Math.Max(1, (int)ReadDouble(cellCountBox, 1));
-            var span = ReadDouble(boxHeightText, 3);
+            var span = ReadDouble(spanBox, 3);
             var extWall = ReadDouble(sideWallBox, 0.3);
             var intWall = ReadDouble(cellGapBox, 0.3);
             // Box width is the cells plus two outer walls plus the inner walls between cells. Two
@@ -215,8 +215,8 @@ public partial class GUI : Form {
         } else {
             var count = Math.Max(1, (int)ReadDouble(cellCountBox, 1));
             var diameter = ReadDouble(diameterBox, 1000) / 1000.0;
-            var wall = ReadDouble(manningText, 0.1);
-            var gap = ReadDouble(pipeCountText, 0.3);
+            var wall = ReadDouble(pipeWallBox, 0.1);
+            var gap = ReadDouble(pipeGapBox, 0.3);
             width = count * (diameter + (2.0 * wall)) + (Math.Max(0, count - 1) * gap);
         }
 
@@ -225,14 +225,14 @@ public partial class GUI : Form {
 
         // The wing wall angles are entered in degrees and converted to radians for Math.Cos and
         // Math.Sin.
-        var angle1 = ReadDouble(coverBox, 30) * 3.141592653589793 / 180.0;
-        var angle2 = ReadDouble(cutoffBox, 30) * 3.141592653589793 / 180.0;
-        var angle3 = ReadDouble(apronBox, 30) * 3.141592653589793 / 180.0;
-        var angle4 = ReadDouble(headwallBox, 30) * 3.141592653589793 / 180.0;
-        var length1 = Math.Max(0, ReadDouble(leftSlopeLengthBox, 0));
-        var length2 = Math.Max(0, ReadDouble(flowText, 0));
-        var length3 = Math.Max(0, ReadDouble(chamferHeightText, 0));
-        var length4 = Math.Max(0, ReadDouble(chamferWidthText, 0));
+        var angle1 = ReadDouble(dsRightWallAngleBox, 30) * 3.141592653589793 / 180.0;
+        var angle2 = ReadDouble(dsLeftWallAngleBox, 30) * 3.141592653589793 / 180.0;
+        var angle3 = ReadDouble(usRightWallAngleBox, 30) * 3.141592653589793 / 180.0;
+        var angle4 = ReadDouble(usLeftWallAngleBox, 30) * 3.141592653589793 / 180.0;
+        var length1 = Math.Max(0, ReadDouble(dsRightWallLengthBox, 0));
+        var length2 = Math.Max(0, ReadDouble(dsLeftWallLengthBox, 0));
+        var length3 = Math.Max(0, ReadDouble(usRightWallLengthBox, 0));
+        var length4 = Math.Max(0, ReadDouble(usLeftWallLengthBox, 0));
         var half = width / 2.0;
         // The extents reach past the barrel by each wing wall's projection plus a margin. Wing
         // wall 1 at 30° with length 2 reaches 2 × cos 30° ≈ 1.73 m upstream, so sourceX is about
@@ -275,8 +275,8 @@ public partial class GUI : Form {
             } else {
                 var pipeCount = Math.Max(1, (int)ReadDouble(cellCountBox, 1));
                 var pipeDiameter = ReadDouble(diameterBox, 1000) / 1000.0;
-                var pipeWall = ReadDouble(manningText, 0.1);
-                var pipeGap = ReadDouble(pipeCountText, 0.3);
+                var pipeWall = ReadDouble(pipeWallBox, 0.1);
+                var pipeGap = ReadDouble(pipeGapBox, 0.3);
                 var outerRadius = pipeDiameter / 2.0 + pipeWall;
                 var outerDiameter = 2.0 * outerRadius;
                 for (var i = 0; i < pipeCount; i++) {

@@ -67,8 +67,8 @@ namespace CulvertBuilder
         private System.Windows.Forms.Label pipeDiameterLabel;
         private System.Windows.Forms.Label boxWidthLabel;
         private System.Windows.Forms.Label boxHeightLabel;
-        private System.Windows.Forms.TextBox boxWidthBox;
-        private System.Windows.Forms.TextBox boxHeightText;
+        private System.Windows.Forms.TextBox riseBox;
+        private System.Windows.Forms.TextBox spanBox;
         private System.Windows.Forms.TextBox cellCountBox;
         private System.Windows.Forms.Label slopeLabel;
         private System.Windows.Forms.TextBox diameterBox;
@@ -76,41 +76,41 @@ namespace CulvertBuilder
         private System.Windows.Forms.GroupBox installGroup;
         private System.Windows.Forms.RadioButton autoModeRadio;
         private System.Windows.Forms.RadioButton daylightModeRadio;
-        private System.Windows.Forms.TextBox pipeLengthText;
+        private System.Windows.Forms.TextBox topSlabBox;
         private System.Windows.Forms.TextBox sideWallBox;
         private System.Windows.Forms.Label lengthUnitLabel;
         private System.Windows.Forms.TextBox cellGapBox;
         private System.Windows.Forms.Label invertLabel;
         private System.Windows.Forms.Label coverLabelTop;
-        private System.Windows.Forms.TextBox coverText;
+        private System.Windows.Forms.TextBox headwallHeightBox;
         private System.Windows.Forms.Label coverLabel;
-        private System.Windows.Forms.TextBox manningText;
-        private System.Windows.Forms.TextBox bottomCoverBox;
+        private System.Windows.Forms.TextBox pipeWallBox;
+        private System.Windows.Forms.TextBox bottomSlabBox;
         private System.Windows.Forms.GroupBox boxGroup;
         private System.Windows.Forms.Label boxSpanLabel;
         private System.Windows.Forms.Label boxRiseLabel;
         private System.Windows.Forms.GroupBox pipeGroup;
-        private System.Windows.Forms.TextBox pipeCountText;
+        private System.Windows.Forms.TextBox pipeGapBox;
         private System.Windows.Forms.Label pipeCountLabel;
         private System.Windows.Forms.GroupBox connectionGroup;
         private System.Windows.Forms.Label skewLabel;
-        private System.Windows.Forms.TextBox inletSlopeBox;
+        private System.Windows.Forms.TextBox wingWallThicknessBox;
         private System.Windows.Forms.Label angleLabel;
-        private System.Windows.Forms.TextBox angleText;
+        private System.Windows.Forms.TextBox floorThicknessBox;
         private System.Windows.Forms.Label offsetLabel;
-        private System.Windows.Forms.TextBox barWidthBox;
+        private System.Windows.Forms.TextBox headwallThicknessBox;
         private System.Windows.Forms.Label gradeLabel;
-        private System.Windows.Forms.TextBox gradeText;
+        private System.Windows.Forms.TextBox keyDepthBox;
         private System.Windows.Forms.Label elevationLabel;
-        private System.Windows.Forms.TextBox elevationText;
+        private System.Windows.Forms.TextBox outerGapBox;
         private System.Windows.Forms.GroupBox outletGroup;
-        private System.Windows.Forms.TextBox headwallBox;
+        private System.Windows.Forms.TextBox usLeftWallAngleBox;
         private System.Windows.Forms.Label outletWidthLabel;
-        private System.Windows.Forms.TextBox apronBox;
+        private System.Windows.Forms.TextBox usRightWallAngleBox;
         private System.Windows.Forms.Label outletHeightLabel;
-        private System.Windows.Forms.TextBox cutoffBox;
+        private System.Windows.Forms.TextBox dsLeftWallAngleBox;
         private System.Windows.Forms.Label outletDepthLabel;
-        private System.Windows.Forms.TextBox coverBox;
+        private System.Windows.Forms.TextBox dsRightWallAngleBox;
         private System.Windows.Forms.Label outletOffsetLabel;
         private System.Windows.Forms.TextBox nameBox;
         private System.Windows.Forms.Label nameLabel;
@@ -145,23 +145,23 @@ namespace CulvertBuilder
         private System.Windows.Forms.Label daylight2StatusLabel;
         private System.Windows.Forms.GroupBox entitiesGroup;
         private System.Windows.Forms.Label modeLabel;
-        private System.Windows.Forms.TextBox chamferWidthText;
-        private System.Windows.Forms.TextBox chamferHeightText;
-        private System.Windows.Forms.TextBox flowText;
-        private System.Windows.Forms.TextBox leftSlopeLengthBox;
+        private System.Windows.Forms.TextBox usLeftWallLengthBox;
+        private System.Windows.Forms.TextBox usRightWallLengthBox;
+        private System.Windows.Forms.TextBox dsLeftWallLengthBox;
+        private System.Windows.Forms.TextBox dsRightWallLengthBox;
         private System.Windows.Forms.Label chamferWidthLabel;
         private System.Windows.Forms.Label chamferHeightLabel;
         private System.Windows.Forms.Label flowLabel;
         private System.Windows.Forms.Label velocityLabel;
         private System.Windows.Forms.GroupBox chamferGroup;
-        private System.Windows.Forms.TextBox sideSlopeText;
-        private System.Windows.Forms.TextBox bottomLevelBox;
-        private System.Windows.Forms.TextBox bevelText;
+        private System.Windows.Forms.TextBox usInvertBox;
+        private System.Windows.Forms.TextBox dsInvertBox;
+        private System.Windows.Forms.TextBox lengthBox;
         private System.Windows.Forms.Label bevelLabel;
         private System.Windows.Forms.RadioButton basicPrepRadio;
         private System.Windows.Forms.RadioButton advancedPrepRadio;
         private System.Windows.Forms.Label prepLabel;
-        private System.Windows.Forms.TextBox elevationBox;
+        private System.Windows.Forms.TextBox skewBox;
         private System.Windows.Forms.CheckBox lockCheck;
         private System.Windows.Forms.TextBox commentBox;
         private System.Windows.Forms.Label limitLabel;
@@ -373,7 +373,7 @@ namespace CulvertBuilder
             // acts.
             if (((RadioButton)sender).Checked)
             {
-            culvert.Type = Culvert.CulvertType.Pipe; boxHeightText?.Clear(); boxWidthBox?.Clear();
+            culvert.Type = Culvert.CulvertType.Pipe; spanBox?.Clear(); riseBox?.Clear();
                 // The per-type group is enabled only in auto mode; in any other mode both groups
                 // stay disabled.
                 if (autoModeRadio.Checked) { pipeGroup.Enabled = true; boxGroup.Enabled = false; }
@@ -688,9 +688,9 @@ namespace CulvertBuilder
         /// </summary>
         private void OnPipeModeSelected(object sender, EventArgs e)
         {
-            culvert.Type = Culvert.CulvertType.Pipe; boxHeightText?.Clear(); boxWidthBox?.Clear();
-            boxHeightLabel.Enabled = false; boxHeightText.Enabled = false;
-            boxWidthLabel.Enabled = false; boxWidthBox.Enabled = false;
+            culvert.Type = Culvert.CulvertType.Pipe; spanBox?.Clear(); riseBox?.Clear();
+            boxHeightLabel.Enabled = false; spanBox.Enabled = false;
+            boxWidthLabel.Enabled = false; riseBox.Enabled = false;
             pipeDiameterLabel.Enabled = true; diameterBox.Enabled = true;
             if (autoModeRadio.Checked) { boxGroup.Enabled = false; pipeGroup.Enabled = true; }
             // Chamfers are a box-only option, so the checkbox is disabled and unchecked for pipes.
@@ -700,8 +700,8 @@ namespace CulvertBuilder
         private void OnBoxModeSelected(object sender, EventArgs e)
         {
             culvert.Type = Culvert.CulvertType.Box; diameterBox?.Clear();
-            boxHeightLabel.Enabled = true; boxHeightText.Enabled = true;
-            boxWidthLabel.Enabled = true; boxWidthBox.Enabled = true;
+            boxHeightLabel.Enabled = true; spanBox.Enabled = true;
+            boxWidthLabel.Enabled = true; riseBox.Enabled = true;
             pipeDiameterLabel.Enabled = false; diameterBox.Enabled = false;
             if (autoModeRadio.Checked) { boxGroup.Enabled = true; pipeGroup.Enabled = false; }
             // Re-enabled for box but left unchecked, so the user must tick it again.

@@ -50,9 +50,9 @@ namespace CulvertBuilder.Tests
                 Host.Type(gui, "nameBox", "P1");
                 Host.Type(gui, "cellCountBox", "2");
                 Host.Type(gui, "diameterBox", "1000");
-                Host.Type(gui, "bevelText", "20");
-                Host.Type(gui, "bottomLevelBox", "99");
-                Host.Type(gui, "sideSlopeText", "100");
+                Host.Type(gui, "lengthBox", "20");
+                Host.Type(gui, "dsInvertBox", "99");
+                Host.Type(gui, "usInvertBox", "100");
                 Host.Click(gui, "createButton");
 
                 Assert.Equal(new object[] { "P1" }, gui.CreatedCulvertsList.Items.Cast<object>());

@@ -151,11 +151,11 @@ namespace CulvertBuilder.Tests
             Click(gui, "pickButton1");
             Type(gui, "nameBox", name);
             Type(gui, "cellCountBox", cells);
-            Type(gui, "boxHeightText", "3");
-            Type(gui, "boxWidthBox", "1.5");
-            Type(gui, "bevelText", "20");
-            Type(gui, "bottomLevelBox", "99");
-            Type(gui, "sideSlopeText", "100");
+            Type(gui, "spanBox", "3");
+            Type(gui, "riseBox", "1.5");
+            Type(gui, "lengthBox", "20");
+            Type(gui, "dsInvertBox", "99");
+            Type(gui, "usInvertBox", "100");
             Click(gui, "createButton");
         }
 

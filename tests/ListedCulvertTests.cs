@@ -29,8 +29,8 @@ namespace CulvertBuilder.Tests
 
                 Assert.Equal("C1", Host.Field<TextBox>(gui, "nameBox").Text);
                 Assert.Equal("2", Host.Field<TextBox>(gui, "cellCountBox").Text);
-                Assert.Equal("20.000", Host.Field<TextBox>(gui, "bevelText").Text);
-                Assert.Equal("99.000", Host.Field<TextBox>(gui, "bottomLevelBox").Text);
+                Assert.Equal("20.000", Host.Field<TextBox>(gui, "lengthBox").Text);
+                Assert.Equal("99.000", Host.Field<TextBox>(gui, "dsInvertBox").Text);
                 Assert.Equal("325715530325715568", Host.Field<Label>(gui, "statusLabel").Text);
 
                 Host.Type(gui, "cellCountBox", "3");
