@@ -140,8 +140,8 @@ namespace CulvertBuilder
                 var sketches = new List<Action<RectangleF>>();
                 if (pipeRadio.Checked)
                     sketches.Add(band => DrawCircularCulverts(e.Graphics, band, dimensionFont));
-                sketches.Add(band => DrawBoxCulvert(e.Graphics, band, dimensionFont, labelFont));
-                sketches.Add(band => ScaleY(e.Graphics, band, dimensionFont, labelFont));
+                sketches.Add(band => DrawLongSection(e.Graphics, band, dimensionFont, labelFont));
+                sketches.Add(band => DrawCulvertPlan(e.Graphics, band, dimensionFont, labelFont));
                 float height = previewPicture.ClientSize.Height / (float)sketches.Count;
                 for (int i = 0; i < sketches.Count; i++)
                     sketches[i](new RectangleF(0, i * height, previewPicture.ClientSize.Width, height));

@@ -29,7 +29,7 @@ public partial class GUI : Form {
     /// thickness around a white bore. It adds an overall width dimension below, a bore dimension to
     /// the left of the first pipe and a wall label to its right.
     /// </summary>
-    private void DrawCircularCulverts(Graphics e, RectangleF m, Font r) {
+    private void DrawCircularCulverts(Graphics g, RectangleF bounds, Font font) {
         int count = Math.Max(1, (int)ReadDouble(cellCountBox, 1));
         // The diameter is entered in millimetres and converted to metres, so 1000 becomes 1.0;
         // wall and gap are used directly in metres.
@@ -51,14 +51,14 @@ public partial class GUI : Form {
         // A 14 px margin on each side leaves width − 28 and height − 28. The smaller of the two
         // fits keeps circles round: a 300 × 200 rectangle gives min(272 / 2.7, 172 / 1.2) ≈ 100.7
         // px per metre.
-        var scale = (float)Math.Min((m.Width - 28f) / totalWidth, (m.Height - 28f) / totalHeight);
+        var scale = (float)Math.Min((bounds.Width - 28f) / totalWidth, (bounds.Height - 28f) / totalHeight);
         if (scale <= 0f)
             return;
 
-        var left = m.X + 14f + (m.Width - 28f - (float)totalWidth * scale) / 2f;
+        var left = bounds.X + 14f + (bounds.Width - 28f - (float)totalWidth * scale) / 2f;
         // The top offset is 4 px rather than 14, so the pipes sit higher and leave room underneath
         // for the width dimension drawn at bottom + 3.
-        var top = m.Y + 4f + (m.Height - 28f - (float)totalHeight * scale) / 2f;
+        var top = bounds.Y + 4f + (bounds.Height - 28f - (float)totalHeight * scale) / 2f;
         var drawnWidth = (float)totalWidth * scale;
         using (var b = new SolidBrush(Color.FromArgb(210, 210, 210))) {
             using var pen = new Pen(Color.FromArgb(80, 80, 80), 1.5f);
@@ -70,12 +70,12 @@ public partial class GUI : Form {
                 var centerY = top + (float)outerRadius * scale;
                 var outer = (float)outerRadius * scale;
                 var inner = (float)(diameter / 2.0) * scale;
-                e.FillEllipse(b, centerX - outer, centerY - outer, 2f * outer, 2f * outer);
-                e.DrawEllipse(pen, centerX - outer, centerY - outer, 2f * outer, 2f * outer);
+                g.FillEllipse(b, centerX - outer, centerY - outer, 2f * outer, 2f * outer);
+                g.DrawEllipse(pen, centerX - outer, centerY - outer, 2f * outer, 2f * outer);
                 // The ring comes from painting the outer disc grey and then painting the bore
                 // white over it, so the fill order matters.
-                e.FillEllipse(Brushes.White, centerX - inner, centerY - inner, 2f * inner, 2f * inner);
-                e.DrawEllipse(Pens.Gray, centerX - inner, centerY - inner, 2f * inner, 2f * inner);
+                g.FillEllipse(Brushes.White, centerX - inner, centerY - inner, 2f * inner, 2f * inner);
+                g.DrawEllipse(Pens.Gray, centerX - inner, centerY - inner, 2f * inner, 2f * inner);
             }
         }
 
@@ -84,16 +84,16 @@ public partial class GUI : Form {
         var firstY = top + (float)outerRadius * scale;
         var firstOuter = (float)outerRadius * scale;
         var firstInner = (float)(diameter / 2.0) * scale;
-        DrawDimensionLine(e, r, totalWidth.ToString(LocalizedStrings.cm(325717821)) + LocalizedStrings.cm(325715085), left,
+        DrawDimensionLine(g, font, totalWidth.ToString(LocalizedStrings.cm(325717821)) + LocalizedStrings.cm(325715085), left,
             bottom + 3f, left + drawnWidth, bottom + 3f, true);
         // The vertical bore dimension sits 26 px left of the first pipe's outer edge and spans its
         // inner diameter, with the value shown back in millimetres.
-        DrawDimensionLine(e, r,
+        DrawDimensionLine(g, font,
             LocalizedStrings.cm(325718918) + (diameter * 1000.0).ToString(LocalizedStrings.cm(325718926)) +
             LocalizedStrings.cm(325718936), firstX - firstOuter - 28f + 2f, firstY - firstInner,
             firstX - firstOuter - 28f + 2f, firstY + firstInner, false);
-        var sizeF = e.MeasureString(LocalizedStrings.cm(325719011) + wall.ToString(LocalizedStrings.cm(325717821)), r);
-        e.DrawString(LocalizedStrings.cm(325719011) + wall.ToString(LocalizedStrings.cm(325717821)), r, Brushes.DimGray,
+        var sizeF = g.MeasureString(LocalizedStrings.cm(325719011) + wall.ToString(LocalizedStrings.cm(325717821)), font);
+        g.DrawString(LocalizedStrings.cm(325719011) + wall.ToString(LocalizedStrings.cm(325717821)), font, Brushes.DimGray,
             firstX + firstOuter + 3f, firstY - sizeF.Height / 2f);
     }
 
@@ -102,7 +102,7 @@ public partial class GUI : Form {
     /// downstream level at x = length, with a headwall at each end. It adds a dashed road line, the
     /// two invert labels, a length dimension and four level grid lines.
     /// </summary>
-    private void DrawBoxCulvert(Graphics e, RectangleF m, Font r, Font labelFont) {
+    private void DrawLongSection(Graphics g, RectangleF bounds, Font font, Font labelFont) {
         var length = ReadDouble(lengthBox, 40);
         var upstreamLevel = ReadDouble(usInvertBox, 100);
         var downstreamLevel = ReadDouble(dsInvertBox, 100.2);
@@ -128,14 +128,14 @@ public partial class GUI : Form {
 
         // The 42 px left margin keeps clear the column where grid level labels are written at m.X;
         // the 14 px bottom margin holds the length dimension.
-        var w = m.Width - 42f;
-        var h = m.Height - 14f;
+        var w = bounds.Width - 42f;
+        var h = bounds.Height - 14f;
         // Horizontal and vertical scales are set independently, so the long section is stretched
         // to fill the rectangle rather than kept true to proportion.
         scale.scaleX = w / (float)length;
         scale.scaleY = h / (float)range;
-        scale.offsetX = m.X + 42f;
-        scale.originY = m.Y + m.Height - 14f;
+        scale.offsetX = bounds.X + 42f;
+        scale.originY = bounds.Y + bounds.Height - 14f;
         using var b = new SolidBrush(Color.FromArgb(210, 210, 210));
         using var pen = new Pen(Color.FromArgb(80, 80, 80), 1.5f);
         // The corners run top-upstream, top-downstream, bottom-downstream, bottom-upstream, so the
@@ -147,38 +147,38 @@ public partial class GUI : Form {
             new PointF(MapToScreenX(length, ref scale), MapToScreenY(downstreamLevel, ref scale)),
             new PointF(MapToScreenX(0.0, ref scale), MapToScreenY(upstreamLevel, ref scale))
         };
-        e.FillPolygon(b, poly);
-        e.DrawPolygon(pen, poly);
+        g.FillPolygon(b, poly);
+        g.DrawPolygon(pen, poly);
         // The headwall is drawn at least 3 px wide so it stays visible when the culvert is long
         // compared with the headwall thickness.
         var headWidth = Math.Max(3f, (float)headThickness * scale.scaleX);
         var headDrawnHeight = (float)(sectionHeight + headHeight) * scale.scaleY;
         // The upstream headwall is placed left of x = 0 and the downstream one right of x =
         // length, so both stand outside the barrel. Each rises headHeight above the barrel top.
-        e.FillRectangle(b, MapToScreenX(0.0, ref scale) - headWidth,
+        g.FillRectangle(b, MapToScreenX(0.0, ref scale) - headWidth,
             MapToScreenY(upstreamLevel + sectionHeight + headHeight, ref scale), headWidth, headDrawnHeight);
-        e.DrawRectangle(pen, MapToScreenX(0.0, ref scale) - headWidth,
+        g.DrawRectangle(pen, MapToScreenX(0.0, ref scale) - headWidth,
             MapToScreenY(upstreamLevel + sectionHeight + headHeight, ref scale), headWidth, headDrawnHeight);
-        e.FillRectangle(b, MapToScreenX(length, ref scale),
+        g.FillRectangle(b, MapToScreenX(length, ref scale),
             MapToScreenY(downstreamLevel + sectionHeight + headHeight, ref scale), headWidth, headDrawnHeight);
-        e.DrawRectangle(pen, MapToScreenX(length, ref scale),
+        g.DrawRectangle(pen, MapToScreenX(length, ref scale),
             MapToScreenY(downstreamLevel + sectionHeight + headHeight, ref scale), headWidth, headDrawnHeight);
         // The road line is drawn 4 px above whichever headwall top has the smaller screen Y and
         // spans both headwalls.
         var roadY = Math.Min(MapToScreenY(upstreamLevel + sectionHeight + headHeight, ref scale),
             MapToScreenY(downstreamLevel + sectionHeight + headHeight, ref scale)) - 4f;
         using var roadPen = new Pen(Color.SeaGreen, 1.2f) { DashStyle = DashStyle.Dash };
-        e.DrawLine(roadPen, MapToScreenX(0.0, ref scale) - headWidth, roadY, MapToScreenX(length, ref scale) + headWidth, roadY);
+        g.DrawLine(roadPen, MapToScreenX(0.0, ref scale) - headWidth, roadY, MapToScreenX(length, ref scale) + headWidth, roadY);
         // The downstream label is measured first so it can be right-aligned against the downstream
         // end, 2 px inside it.
-        var sizeF = e.MeasureString(LocalizedStrings.cm(325719018) + downstreamLevel.ToString(LocalizedStrings.cm(325717821)),
+        var sizeF = g.MeasureString(LocalizedStrings.cm(325719018) + downstreamLevel.ToString(LocalizedStrings.cm(325717821)),
             labelFont);
-        e.DrawString(LocalizedStrings.cm(325719028) + upstreamLevel.ToString(LocalizedStrings.cm(325717821)), labelFont,
+        g.DrawString(LocalizedStrings.cm(325719028) + upstreamLevel.ToString(LocalizedStrings.cm(325717821)), labelFont,
             Brushes.DarkBlue, MapToScreenX(0.0, ref scale) + 2f, MapToScreenY(upstreamLevel, ref scale) + 3f);
-        e.DrawString(LocalizedStrings.cm(325719018) + downstreamLevel.ToString(LocalizedStrings.cm(325717821)), labelFont,
+        g.DrawString(LocalizedStrings.cm(325719018) + downstreamLevel.ToString(LocalizedStrings.cm(325717821)), labelFont,
             Brushes.DarkBlue, MapToScreenX(length, ref scale) - sizeF.Width - 2f,
             MapToScreenY(downstreamLevel, ref scale) + 3f);
-        DrawDimensionLine(e, r,
+        DrawDimensionLine(g, font,
             LocalizedStrings.cm(325719038) + length.ToString(LocalizedStrings.cm(325718926)) + LocalizedStrings.cm(325715085),
             MapToScreenX(0.0, ref scale), scale.originY + 3f, MapToScreenX(length, ref scale), scale.originY + 3f, true);
         using var gridPen = new Pen(Color.FromArgb(220, 220, 220));
@@ -187,8 +187,8 @@ public partial class GUI : Form {
         for (var i = 0; i <= 3; i++) {
             var level = scale.sourceY + i * range / 3.0;
             var y = MapToScreenY(level, ref scale);
-            e.DrawLine(gridPen, scale.offsetX, y, MapToScreenX(length, ref scale) + headWidth, y);
-            e.DrawString(level.ToString(LocalizedStrings.cm(325718926)), labelFont, Brushes.Gray, m.X, y - 7f);
+            g.DrawLine(gridPen, scale.offsetX, y, MapToScreenX(length, ref scale) + headWidth, y);
+            g.DrawString(level.ToString(LocalizedStrings.cm(325718926)), labelFont, Brushes.Gray, bounds.X, y - 7f);
         }
     }
 
@@ -197,10 +197,10 @@ public partial class GUI : Form {
     /// at both ends, four angled wing walls, the centre line with an arrow, and length and width
     /// dimensions.
     /// </summary>
-    private void ScaleY(Graphics e, RectangleF m, Font r, Font labelFont) {
+    private void DrawCulvertPlan(Graphics g, RectangleF bounds, Font font, Font labelFont) {
         var canvas = default(CanvasContext);
-        canvas.bounds = m;
-        canvas.graphics = e;
+        canvas.bounds = bounds;
+        canvas.graphics = g;
         var isBox = boxRadio.Checked;
         var length = ReadDouble(lengthBox, 40);
         double width;
@@ -327,11 +327,11 @@ public partial class GUI : Form {
             canvas.graphics.DrawLine(arrowPen, arrowX - arrowHalf, arrowY, arrowX + arrowHalf, arrowY);
             canvas.graphics.DrawLine(arrowPen, arrowX - arrowHalf, arrowY, arrowX - arrowHalf + 5f, arrowY - 4f);
             canvas.graphics.DrawLine(arrowPen, arrowX - arrowHalf, arrowY, arrowX - arrowHalf + 5f, arrowY + 4f);
-            DrawDimensionLine(canvas.graphics, r,
+            DrawDimensionLine(canvas.graphics, font,
                 LocalizedStrings.cm(325719038) + length.ToString(LocalizedStrings.cm(325718926)) +
                 LocalizedStrings.cm(325715085), ComputeCanvasX(0.0, ref canvas), ComputeCanvasY(-half, ref canvas) + 10f,
                 ComputeCanvasX(length, ref canvas), ComputeCanvasY(-half, ref canvas) + 10f, true);
-            DrawDimensionLine(canvas.graphics, r,
+            DrawDimensionLine(canvas.graphics, font,
                 width.ToString(LocalizedStrings.cm(325717821)) + LocalizedStrings.cm(325715085),
                 ComputeCanvasX(length, ref canvas) + 4f, ComputeCanvasY(half, ref canvas),
                 ComputeCanvasX(length, ref canvas) + 4f, ComputeCanvasY(-half, ref canvas), false);
@@ -352,25 +352,25 @@ public partial class GUI : Form {
 
     /// <summary>
     /// Draws a dimension line from (x1, y1) to (x2, y2) with 6 px end ticks across it and the text
-    /// r in font m. With horizontal set, the ticks are vertical and the text is centred just below
+    /// text in font. With horizontal set, the ticks are vertical and the text is centred just below
     /// the line. Otherwise the ticks are horizontal and the text sits 2 px right of the line at
     /// mid-height.
     /// </summary>
-    private static void DrawDimensionLine(Graphics e, Font m, string r, float x1, float y1, float x2, float y2, bool horizontal) {
+    private static void DrawDimensionLine(Graphics g, Font font, string text, float x1, float y1, float x2, float y2, bool horizontal) {
         using var pen = new Pen(Color.CornflowerBlue, 1f);
         if (horizontal) {
-            e.DrawLine(pen, x1, y1 - 3f, x1, y1 + 3f);
-            e.DrawLine(pen, x2, y2 - 3f, x2, y2 + 3f);
+            g.DrawLine(pen, x1, y1 - 3f, x1, y1 + 3f);
+            g.DrawLine(pen, x2, y2 - 3f, x2, y2 + 3f);
         } else {
-            e.DrawLine(pen, x1 - 3f, y1, x1 + 3f, y1);
-            e.DrawLine(pen, x2 - 3f, y2, x2 + 3f, y2);
+            g.DrawLine(pen, x1 - 3f, y1, x1 + 3f, y1);
+            g.DrawLine(pen, x2 - 3f, y2, x2 + 3f, y2);
         }
 
-        e.DrawLine(pen, x1, y1, x2, y2);
-        var sizeF = e.MeasureString(r, m);
+        g.DrawLine(pen, x1, y1, x2, y2);
+        var sizeF = g.MeasureString(text, font);
         if (horizontal)
-            e.DrawString(r, m, Brushes.CornflowerBlue, (x1 + x2) / 2f - sizeF.Width / 2f, y1 + 1f);
+            g.DrawString(text, font, Brushes.CornflowerBlue, (x1 + x2) / 2f - sizeF.Width / 2f, y1 + 1f);
         else
-            e.DrawString(r, m, Brushes.CornflowerBlue, x1 + 2f, (y1 + y2) / 2f - sizeF.Height / 2f);
+            g.DrawString(text, font, Brushes.CornflowerBlue, x1 + 2f, (y1 + y2) / 2f - sizeF.Height / 2f);
     }
 }
