@@ -296,7 +296,7 @@ namespace CulvertBuilder
             // hasPendingChanges is false.
             createButton.Enabled = false;
 
-            deleteButton.Enabled = !hasPendingChanges;
+            changeParametersButton.Enabled = !hasPendingChanges;
 
 
         }
@@ -754,7 +754,7 @@ namespace CulvertBuilder
         {
             hasPendingChanges = false;
             createButton.Enabled = !isEditMode;
-            deleteButton.Enabled = isEditMode;
+            changeParametersButton.Enabled = isEditMode;
             nameBox.ReadOnly = false;
             CreatedCulvertsList.Enabled = true;
 
@@ -762,9 +762,9 @@ namespace CulvertBuilder
             {
                 CreatedCulvertsList.SelectionMode = SelectionMode.One;
                 CreatedCulvertsList.CheckOnClick = false;
-                refreshButton.Enabled = false;
-                pickRoadEdge1Button.Enabled = false;
-                pickRoadEdge2Button.Enabled = false;
+                deleteCheckedButton.Enabled = false;
+                tableButton.Enabled = false;
+                checkAllButton.Enabled = false;
                 skewBox.Enabled = true;
             }
             else
@@ -773,9 +773,9 @@ namespace CulvertBuilder
                 CreatedCulvertsList.SelectionMode = SelectionMode.None;
                 CreatedCulvertsList.CheckOnClick = true;
                 CreatedCulvertsList.ClearSelected();
-                refreshButton.Enabled = true;
-                pickRoadEdge1Button.Enabled = true;
-                pickRoadEdge2Button.Enabled = true;
+                deleteCheckedButton.Enabled = true;
+                tableButton.Enabled = true;
+                checkAllButton.Enabled = true;
             }
 
             RefreshStatusLabels();
@@ -863,7 +863,7 @@ namespace CulvertBuilder
                 if (hasPendingChanges && lockCheck.Checked && CreatedCulvertsList.SelectedIndex >= 0)
                 {
                     hasPendingChanges = false;
-                    deleteButton.Enabled = true;
+                    changeParametersButton.Enabled = true;
                 }
             }
         }

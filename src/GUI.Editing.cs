@@ -124,7 +124,7 @@ namespace CulvertBuilder
             foreach (TextBox box in EnumerateTextBoxes(this))
                 box.TextChanged += (sender, e) => previewPicture.Invalidate();
             boxRadio.CheckedChanged += (sender, e) => previewPicture.Invalidate();
-            helpButton.Click += OnRefreshTimeout;
+            modelButton.Click += OnModelButtonClick;
         }
 
         /// <summary>

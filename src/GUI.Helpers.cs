@@ -63,7 +63,7 @@ namespace CulvertBuilder
             return null;
         }
 
-        private void OnRefreshTimeout(object sender, EventArgs e)
+        private void OnModelButtonClick(object sender, EventArgs e)
         {
             ToggleDetailsPanel();
         }
@@ -83,18 +83,18 @@ namespace CulvertBuilder
         }
 
         /// <summary>
-        /// lineSpacing acts as pixels per unit, and the 11-pixel inset plus half the leftover width
-        /// centers lineCount units in textHeight pixels. With bounds.X 0, textHeight 300, lineCount
-        /// 10 and lineSpacing 20, sourceX + 2 lands at 11 + 50 + 40 = 101.
+        /// scale acts as pixels per unit, and the 11-pixel inset plus half the leftover width
+        /// centers modelWidth units in availableWidth pixels. With bounds.X 0, availableWidth 300, modelWidth
+        /// 10 and scale 20, sourceX + 2 lands at 11 + 50 + 40 = 101.
         /// </summary>
         private static float ComputeCanvasX(double value, ref CanvasContext ctx)
         {
-            return ctx.bounds.X + 11f + (ctx.textHeight - (float)ctx.lineCount * ctx.lineSpacing) / 2f + (float)(value - ctx.sourceX) * ctx.lineSpacing;
+            return ctx.bounds.X + 11f + (ctx.availableWidth - (float)ctx.modelWidth * ctx.scale) / 2f + (float)(value - ctx.sourceX) * ctx.scale;
         }
 
         private static float ComputeCanvasY(double value, ref CanvasContext ctx)
         {
-            return ctx.bounds.Y + 11f + (ctx.textTop - (float)ctx.rowCount * ctx.lineSpacing) / 2f + (float)(ctx.sourceYOffset - value) * ctx.lineSpacing;
+            return ctx.bounds.Y + 11f + (ctx.availableHeight - (float)ctx.modelHeight * ctx.scale) / 2f + (float)(ctx.sourceY - value) * ctx.scale;
         }
 
         private static void DrawVector(double x, double y, double dirX, double dirY, double length, ref CanvasContext ctx)
@@ -124,13 +124,13 @@ namespace CulvertBuilder
         private struct CanvasContext
         {
             public RectangleF bounds;
-            public float textHeight;
-            public double lineCount;
-            public float lineSpacing;
+            public float availableWidth;
+            public double modelWidth;
+            public float scale;
             public double sourceX;
-            public float textTop;
-            public double rowCount;
-            public double sourceYOffset;
+            public float availableHeight;
+            public double modelHeight;
+            public double sourceY;
             public Graphics graphics;
             public Pen pen;
         }

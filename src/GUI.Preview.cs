@@ -240,19 +240,19 @@ public partial class GUI : Form {
         canvas.sourceX = -(Math.Max(length1 * Math.Cos(angle1), length2 * Math.Cos(angle2)) + 0.4);
         var right = length + Math.Max(length3 * Math.Cos(angle3), length4 * Math.Cos(angle4)) + 0.4;
         var bottom = -(half + Math.Max(length1 * Math.Sin(angle1), length3 * Math.Sin(angle3)) + 0.3);
-        canvas.sourceYOffset = half + Math.Max(length2 * Math.Sin(angle2), length4 * Math.Sin(angle4)) + 0.3;
-        // lineCount holds the horizontal model extent in metres and rowCount the vertical one.
-        canvas.lineCount = right - canvas.sourceX;
-        canvas.rowCount = canvas.sourceYOffset - bottom;
-        if (canvas.lineCount <= 0.0 || canvas.rowCount <= 0.0)
+        canvas.sourceY = half + Math.Max(length2 * Math.Sin(angle2), length4 * Math.Sin(angle4)) + 0.3;
+        // modelWidth holds the horizontal model extent in metres and modelHeight the vertical one.
+        canvas.modelWidth = right - canvas.sourceX;
+        canvas.modelHeight = canvas.sourceY - bottom;
+        if (canvas.modelWidth <= 0.0 || canvas.modelHeight <= 0.0)
             return;
 
-        canvas.textHeight = canvas.bounds.Width - 22f;
-        canvas.textTop = canvas.bounds.Height - 22f;
-        // lineSpacing is the single pixels-per-metre factor: the smaller of the horizontal and
+        canvas.availableWidth = canvas.bounds.Width - 22f;
+        canvas.availableHeight = canvas.bounds.Height - 22f;
+        // scale is the single pixels-per-metre factor: the smaller of the horizontal and
         // vertical fits, each taken inside an 11 px border.
-        canvas.lineSpacing = (float)Math.Min(canvas.textHeight / canvas.lineCount, canvas.textTop / canvas.rowCount);
-        if (canvas.lineSpacing <= 0f)
+        canvas.scale = (float)Math.Min(canvas.availableWidth / canvas.modelWidth, canvas.availableHeight / canvas.modelHeight);
+        if (canvas.scale <= 0f)
             return;
 
         using var b = new SolidBrush(Color.FromArgb(210, 210, 210));

@@ -72,7 +72,7 @@ namespace CulvertBuilder
         private System.Windows.Forms.TextBox cellCountBox;
         private System.Windows.Forms.Label slopeLabel;
         private System.Windows.Forms.TextBox diameterBox;
-        private System.Windows.Forms.Button pickButton1;
+        private System.Windows.Forms.Button pickCenterLineButton;
         private System.Windows.Forms.GroupBox installGroup;
         private System.Windows.Forms.RadioButton autoModeRadio;
         private System.Windows.Forms.RadioButton daylightModeRadio;
@@ -115,8 +115,8 @@ namespace CulvertBuilder
         private System.Windows.Forms.TextBox nameBox;
         private System.Windows.Forms.Label nameLabel;
         private System.Windows.Forms.Button createButton;
-        private System.Windows.Forms.Button deleteButton;
-        private System.Windows.Forms.Label statusLabel;
+        private System.Windows.Forms.Button changeParametersButton;
+        private System.Windows.Forms.Label centerLineStatusLabel;
         private System.Windows.Forms.GroupBox listGroup;
         /// <summary>
         /// Public so code outside the form can read and fill the created-culvert list. Its item
@@ -125,19 +125,19 @@ namespace CulvertBuilder
         /// </summary>
         public System.Windows.Forms.CheckedListBox CreatedCulvertsList;
         private System.Windows.Forms.Label nameStatusLabel;
-        private System.Windows.Forms.Button refreshButton;
-        private System.Windows.Forms.Button pickRoadEdge1Button;
-        private System.Windows.Forms.Button pickRoadEdge2Button;
+        private System.Windows.Forms.Button deleteCheckedButton;
+        private System.Windows.Forms.Button tableButton;
+        private System.Windows.Forms.Button checkAllButton;
         private System.Windows.Forms.Label edge1Label;
         private System.Windows.Forms.Label edge2Label;
         private System.Windows.Forms.Label daylight1Label;
         private System.Windows.Forms.Label daylight2Label;
         private System.Windows.Forms.Label centerLabel;
+        private System.Windows.Forms.Button pickAlignmentButton;
+        private System.Windows.Forms.Button pickRoadEdge1Button;
         private System.Windows.Forms.Button pickDaylight1Button;
+        private System.Windows.Forms.Button pickRoadEdge2Button;
         private System.Windows.Forms.Button pickDaylight2Button;
-        private System.Windows.Forms.Button pickCenterLineButton;
-        private System.Windows.Forms.Button clearEntitiesButton;
-        private System.Windows.Forms.Button closeButton;
         private System.Windows.Forms.Label alignmentStatusLabel;
         private System.Windows.Forms.Label edge1StatusLabel;
         private System.Windows.Forms.Label edge2StatusLabel;
@@ -169,7 +169,7 @@ namespace CulvertBuilder
         private System.Windows.Forms.CheckBox chamfersCheck;
         private System.Windows.Forms.GroupBox detailsGroup;
         private System.Windows.Forms.PictureBox previewPicture;
-        private System.Windows.Forms.Button helpButton;
+        private System.Windows.Forms.Button modelButton;
         private System.Windows.Forms.Label previewLabel;
 
         public GUI(Culvert culvert, Autodesk.AutoCAD.ApplicationServices.Document doc, Autodesk.AutoCAD.EditorInput.Editor ed, Autodesk.AutoCAD.DatabaseServices.Database db)
@@ -203,7 +203,7 @@ namespace CulvertBuilder
                 ApplyLicenseToPrepControls(true);
             }
             catch { }
-            deleteButton.Enabled = false;
+            changeParametersButton.Enabled = false;
             createButton.Enabled = true;
             KeyPreview = true;
             KeyDown += HandleEscapeCheck;
@@ -309,7 +309,7 @@ namespace CulvertBuilder
             if (licenseLimit == int.MaxValue)
             {
                 createButton.Enabled = true;
-                deleteButton.Enabled = CreatedCulvertsList.SelectedIndex >= 0;
+                changeParametersButton.Enabled = CreatedCulvertsList.SelectedIndex >= 0;
                 limitWarningShown = false;
                 return;
             }
@@ -319,7 +319,7 @@ namespace CulvertBuilder
             if (licenseLimit == 0)
             {
                 createButton.Enabled = false;
-                deleteButton.Enabled = CreatedCulvertsList.SelectedIndex >= 0;
+                changeParametersButton.Enabled = CreatedCulvertsList.SelectedIndex >= 0;
                 if (!limitWarningShown)
                 {
                     limitWarningShown = true;
@@ -336,7 +336,7 @@ namespace CulvertBuilder
             // flag, so reaching 3 again shows the warning again.
             bool limitReached = count >= licenseLimit;
             createButton.Enabled = !limitReached;
-            deleteButton.Enabled = CreatedCulvertsList.SelectedIndex >= 0;
+            changeParametersButton.Enabled = CreatedCulvertsList.SelectedIndex >= 0;
 
             if (limitReached && !limitWarningShown)
             {
@@ -362,7 +362,7 @@ namespace CulvertBuilder
             }
 
             createButton.Enabled = true;
-            deleteButton.Enabled = false;
+            changeParametersButton.Enabled = false;
             nameBox.Enabled = true;
         }
 
@@ -402,19 +402,19 @@ namespace CulvertBuilder
             // True when the basic prep radio is checked or the culvert is already in Manual mode.
             // In that case the alignment, edge and daylight labels all show the same fixed text
             // and never turn green, whatever is stored.
-            bool isManualDebug =
+            bool isManual =
                 (basicPrepRadio != null && basicPrepRadio.Checked)
                 || (culvert != null && culvert.PrepMode == Culvert.PreparationMode.Manual);
 
             // Edit-ready state means the lock is checked and an entry is selected. In that state
             // an empty slot gets the text that SetStatusLabel colours red.
-            bool manualCombiReady =
+            bool editReady =
                 lockCheck.Checked &&
                 CreatedCulvertsList.SelectedIndex >= 0;
 
             // The alignment needs a non-null, non-erased ObjectId, which is the same test
             // IsEntityValid applies to the other entities.
-            bool alignOk = !isManualDebug &&
+            bool alignOk = !isManual &&
                            culvert?.Entities?.Alignment is not null &&
                            !culvert.Entities.Alignment.ObjectId.IsNull &&
                            culvert.Entities.Alignment.ObjectId.IsValid;
@@ -422,57 +422,57 @@ namespace CulvertBuilder
             SetStatusLabel(
                 alignmentStatusLabel, cm(325715642),
                 alignOk,
-                isManualDebug
+                isManual
                     ? cm(325715700)
-                    : (manualCombiReady && culvert?.Entities?.Alignment == null
+                    : (editReady && culvert?.Entities?.Alignment == null
                         ? cm(325715686)
                         : cm(325715605)));
 
-            bool e1ok = !isManualDebug && IsEntityValid(culvert?.Entities?.RoadEdge1);
+            bool e1ok = !isManual && IsEntityValid(culvert?.Entities?.RoadEdge1);
             SetStatusLabel(
                 edge1StatusLabel, cm(325715660),
                 e1ok,
-                isManualDebug
+                isManual
                     ? cm(325715700)
-                    : (manualCombiReady && culvert?.Entities?.RoadEdge1 == null
+                    : (editReady && culvert?.Entities?.RoadEdge1 == null
                         ? cm(325715686)
                         : cm(325715605)));
 
-            bool e2ok = !isManualDebug && IsEntityValid(culvert?.Entities?.RoadEdge2);
+            bool e2ok = !isManual && IsEntityValid(culvert?.Entities?.RoadEdge2);
             SetStatusLabel(
                 edge2StatusLabel, cm(325715495),
                 e2ok,
-                isManualDebug
+                isManual
                     ? cm(325715700)
-                    : (manualCombiReady && culvert?.Entities?.RoadEdge2 == null
+                    : (editReady && culvert?.Entities?.RoadEdge2 == null
                         ? cm(325715686)
                         : cm(325715605)));
 
-            bool d1ok = !isManualDebug && IsEntityValid(culvert?.Entities?.Daylight1);
+            bool d1ok = !isManual && IsEntityValid(culvert?.Entities?.Daylight1);
             SetStatusLabel(
                 daylight1StatusLabel, cm(325715518),
                 d1ok,
-                isManualDebug
+                isManual
                     ? cm(325715700)
-                    : (manualCombiReady && culvert?.Entities?.Daylight1 == null
+                    : (editReady && culvert?.Entities?.Daylight1 == null
                         ? cm(325715686)
                         : cm(325715605)));
 
-            bool d2ok = !isManualDebug && IsEntityValid(culvert?.Entities?.Daylight2);
+            bool d2ok = !isManual && IsEntityValid(culvert?.Entities?.Daylight2);
             SetStatusLabel(
                 daylight2StatusLabel, cm(325715481),
                 d2ok,
-                isManualDebug
+                isManual
                     ? cm(325715700)
-                    : (manualCombiReady && culvert?.Entities?.Daylight2 == null
+                    : (editReady && culvert?.Entities?.Daylight2 == null
                         ? cm(325715686)
                         : cm(325715605)));
 
             // The centre line ignores the manual mode and is judged only by IsEntityValid and the
             // edit-ready state.
             var centerLine = culvert?.Entities?.CulvertCenterLine;
-            SetStatusLabel(statusLabel, cm(325715568), IsEntityValid(centerLine),
-                manualCombiReady && centerLine == null ? cm(325715686) : cm(325715605));
+            SetStatusLabel(centerLineStatusLabel, cm(325715568), IsEntityValid(centerLine),
+                editReady && centerLine == null ? cm(325715686) : cm(325715605));
         }
 
         /// <summary>Status label updater: green when found, red when the entity must be selected, black otherwise.</summary>
@@ -646,7 +646,7 @@ namespace CulvertBuilder
 
         /// <summary>
         /// Same flow as OnRoadEdge1PickClick, storing the result into CulvertCenterLine, which
-        /// drives the separate statusLabel.
+        /// drives the separate centerLineStatusLabel.
         /// </summary>
         private void OnCenterLinePickClick(object sender, EventArgs e)
         {

@@ -45,7 +45,7 @@ namespace CulvertBuilder.Tests
                 var doc = Host.NewDrawing();
                 var gui = Host.CulvertWindow();
                 Host.Answer(Host.Line(doc, 0, 0, 0, 0, 40, 0));
-                Host.Click(gui, "pickButton1");
+                Host.Click(gui, "pickCenterLineButton");
                 Host.Field<System.Windows.Forms.RadioButton>(gui, "pipeRadio").Checked = true;
                 Host.Type(gui, "nameBox", "P1");
                 Host.Type(gui, "cellCountBox", "2");
@@ -98,7 +98,7 @@ namespace CulvertBuilder.Tests
                 Host.BoxCulvert(gui, doc, "C1", 0);
                 Host.Messages.Clear();
                 Host.Answer(Host.Line(doc, 30, 0, 0, 30, 40, 0));
-                Host.Click(gui, "pickButton1");
+                Host.Click(gui, "pickCenterLineButton");
                 Host.Field<System.Windows.Forms.RadioButton>(gui, "pipeRadio").Checked = true;
                 Host.Type(gui, "nameBox", "");
                 Host.Click(gui, "createButton");
@@ -130,7 +130,7 @@ namespace CulvertBuilder.Tests
                 Host.Field<System.Windows.Forms.CheckBox>(gui, "lockCheck").Checked = true;
                 gui.CreatedCulvertsList.SelectedItem = "C1";
                 Host.Type(gui, "cellCountBox", "3");
-                Host.Click(gui, "deleteButton");
+                Host.Click(gui, "changeParametersButton");
                 Host.Pump(300);
                 Assert.Contains("3257152323325715307", Host.Messages);
                 Assert.Equal(handles, Host.Entities(doc).Select(e => e.Handle.ToString()));

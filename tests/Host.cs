@@ -148,7 +148,7 @@ namespace CulvertBuilder.Tests
         public static void BoxCulvert(GUI gui, Document doc, string name, double x, string cells = "2")
         {
             Answer(Line(doc, x, 0, 0, x, 40, 0));
-            Click(gui, "pickButton1");
+            Click(gui, "pickCenterLineButton");
             Type(gui, "nameBox", name);
             Type(gui, "cellCountBox", cells);
             Type(gui, "spanBox", "3");

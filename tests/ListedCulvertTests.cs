@@ -31,10 +31,10 @@ namespace CulvertBuilder.Tests
                 Assert.Equal("2", Host.Field<TextBox>(gui, "cellCountBox").Text);
                 Assert.Equal("20.000", Host.Field<TextBox>(gui, "lengthBox").Text);
                 Assert.Equal("99.000", Host.Field<TextBox>(gui, "dsInvertBox").Text);
-                Assert.Equal("325715530325715568", Host.Field<Label>(gui, "statusLabel").Text);
+                Assert.Equal("325715530325715568", Host.Field<Label>(gui, "centerLineStatusLabel").Text);
 
                 Host.Type(gui, "cellCountBox", "3");
-                Host.Click(gui, "deleteButton");
+                Host.Click(gui, "changeParametersButton");
 
                 var entities = Host.Entities(doc);
                 Assert.Equal(new object[] { "C1", "C2" }, gui.CreatedCulvertsList.Items.Cast<object>());
@@ -52,8 +52,8 @@ namespace CulvertBuilder.Tests
             Host.Run(() =>
             {
                 var gui = TwoCulverts(out var doc);
-                Host.Click(gui, "pickRoadEdge2Button");
-                Host.Click(gui, "refreshButton");
+                Host.Click(gui, "checkAllButton");
+                Host.Click(gui, "deleteCheckedButton");
 
                 Assert.Empty(gui.CreatedCulvertsList.Items);
                 Assert.Equal(new[] { "Line", "Line" }, Host.Entities(doc).Select(e => e.GetType().Name));
@@ -85,7 +85,7 @@ namespace CulvertBuilder.Tests
             {
                 var gui = TwoCulverts(out var doc);
                 Host.Answer("100,50");
-                Host.Click(gui, "pickRoadEdge1Button");
+                Host.Click(gui, "tableButton");
 
                 Table table = Host.Entities(doc).OfType<Table>().Single();
                 Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(100, 50, 0).ToString(), table.Position.ToString());
@@ -131,10 +131,10 @@ namespace CulvertBuilder.Tests
                 Assert.Contains("No saved data was found for C9.", Host.Messages);
 
                 Host.Answer(Host.Line(doc, 50, 0, 0, 50, 40, 0));
-                Host.Click(gui, "pickButton1");
+                Host.Click(gui, "pickCenterLineButton");
                 var picked = Host.Field<Culvert>(gui, "culvert").Entities.CulvertCenterLine;
                 Host.Answer("");
-                Host.Click(gui, "pickButton1");
+                Host.Click(gui, "pickCenterLineButton");
                 Host.Pump(300);
                 Assert.Contains("325715891", Host.Messages);
                 Assert.Same(picked, Host.Field<Culvert>(gui, "culvert").Entities.CulvertCenterLine);

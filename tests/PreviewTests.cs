@@ -27,7 +27,7 @@ namespace CulvertBuilder.Tests
                 Host.NewDrawing();
                 var gui = Host.CulvertWindow();
                 var picture = Host.Field<PictureBox>(gui, "previewPicture");
-                Host.Click(gui, "helpButton");
+                Host.Click(gui, "modelButton");
                 Assert.Equal(1410, gui.ClientSize.Width);
 
                 int box = Drawn(picture);
@@ -39,7 +39,7 @@ namespace CulvertBuilder.Tests
                 Host.Field<RadioButton>(gui, "pipeRadio").Checked = true;
                 Assert.NotEqual(box, Drawn(picture));
 
-                Host.Click(gui, "helpButton");
+                Host.Click(gui, "modelButton");
                 Assert.Equal(1020, gui.ClientSize.Width);
             });
         }

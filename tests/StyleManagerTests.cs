@@ -70,7 +70,7 @@ namespace CulvertBuilder.Tests
                 reopened.Close();
 
                 Host.Answer("0,-20");
-                Host.Click(gui, "pickRoadEdge1Button");
+                Host.Click(gui, "tableButton");
                 Table table = Host.Entities(doc).OfType<Table>().Single();
                 Assert.Equal(new[] { "name", "barrels", "cover" }, Enumerable.Range(0, table.NumColumns).Select(c => table.Cells[0, c].TextString));
             });
