@@ -2023,11 +2023,11 @@ public static void CreateFaces(Culvert culvert)
 		Solid3d FaceUsSolidB = new Solid3d();
 		FaceUsSolidB.Extrude(culvert.Components.UsRegion, culvert.Thickness.Ts_head, 0.0);
 
-		Solid3d[] array = Array.Empty<Solid3d>();
-		Solid3d[] array2 = Array.Empty<Solid3d>();
+		Solid3d[] usPieces = Array.Empty<Solid3d>();
+		Solid3d[] dsPieces = Array.Empty<Solid3d>();
 
-		List<double> list = new List<double>();
-		List<double> list2 = new List<double>();
+		List<double> usTops = new List<double>();
+		List<double> dsTops = new List<double>();
 
 		// Fresh clones are passed to each subtraction, so DummyBody itself is not consumed.
 		Solid3d boxCopy = (culvert.Components.DummyBody.Clone() as Solid3d);
@@ -2036,24 +2036,24 @@ public static void CreateFaces(Culvert culvert)
 		FaceDsSolidF.BooleanOperation(BooleanOperationType.BoolSubtract, (boxCopy.Clone() as Solid3d));
 
 		// SeparateBody splits the slab into its disconnected lumps after the barrel is cut out.
-		array = FaceUsSolidB.SeparateBody();
-		array2 = FaceDsSolidF.SeparateBody();
+		usPieces = FaceUsSolidB.SeparateBody();
+		dsPieces = FaceDsSolidF.SeparateBody();
 
-		foreach (Solid3d solid3d in array)
+		foreach (Solid3d piece in usPieces)
 		{
-			list.Add(solid3d.GeometricExtents.MaxPoint.Z);
+			usTops.Add(piece.GeometricExtents.MaxPoint.Z);
 		}
 
 		// If nothing remains, Max on the empty list throws, and the catch reports the error and
 		// rethrows it.
-		FaceUsSolidB = array[list.IndexOf(list.Max())];
+		FaceUsSolidB = usPieces[usTops.IndexOf(usTops.Max())];
 
-		foreach (Solid3d solid3d2 in array2)
+		foreach (Solid3d piece in dsPieces)
 		{
-			list2.Add(solid3d2.GeometricExtents.MaxPoint.Z);
+			dsTops.Add(piece.GeometricExtents.MaxPoint.Z);
 		}
 
-		FaceDsSolidF = array2[list2.IndexOf(list2.Max())];
+		FaceDsSolidF = dsPieces[dsTops.IndexOf(dsTops.Max())];
 
         culvert.Components.FaceUs = FaceUsSolidB;
         culvert.Components.FaceDs = FaceDsSolidF;
@@ -2082,7 +2082,7 @@ public static void CreateExitStructure(Culvert culvert)
         double PlusBottomDepth = 0.0;
         LoftOptions loftOptions = new LoftOptions();
 
-        double num5 = culvert.Wall.SkewedDSRightWallAngle * Math.PI / 180.0;
+        double rightAngle = culvert.Wall.SkewedDSRightWallAngle * Math.PI / 180.0;
         double wallRightDS = culvert.Wall.DSRightWallLength;
 
         // Top of the wall sections at the headwall: the barrel top plus H_head, using Rise +
@@ -2104,7 +2104,7 @@ public static void CreateExitStructure(Culvert culvert)
         // Near section of the right wall: the corner and a point Tw_wall away perpendicular to the
         // wall direction (−sin, +cos), each from invert up to y.
         var navDsBB = new Point3d(extRight.X, extRight.Y, culvert.Elevation.DSIL - PlusBottomDepth);
-        var navDsB = new Point3d(navDsBB.X - culvert.Thickness.Tw_wall * Math.Sin(num5), navDsBB.Y + culvert.Thickness.Tw_wall * Math.Cos(num5), culvert.Elevation.DSIL - PlusBottomDepth);
+        var navDsB = new Point3d(navDsBB.X - culvert.Thickness.Tw_wall * Math.Sin(rightAngle), navDsBB.Y + culvert.Thickness.Tw_wall * Math.Cos(rightAngle), culvert.Elevation.DSIL - PlusBottomDepth);
         var navDsF = new Point3d(navDsB.X, navDsB.Y, y);
         var navDsFF = new Point3d(navDsBB.X, navDsBB.Y, y);
 
@@ -2113,8 +2113,8 @@ public static void CreateExitStructure(Culvert culvert)
 
         // Far end of the wall, WallLength along the direction (cos, sin) of the skewed angle.
         // Example: angle 60 and length 5 give an offset of (2.5, 4.33).
-        var navUsBB = new Point3d(extRight.X + wallRightDS * Math.Cos(num5), extRight.Y + wallRightDS * Math.Sin(num5), culvert.Elevation.DSIL);
-        var navUsB = new Point3d(navUsBB.X - culvert.Thickness.Tw_wall * Math.Sin(num5), navUsBB.Y + culvert.Thickness.Tw_wall * Math.Cos(num5), culvert.Elevation.DSIL);
+        var navUsBB = new Point3d(extRight.X + wallRightDS * Math.Cos(rightAngle), extRight.Y + wallRightDS * Math.Sin(rightAngle), culvert.Elevation.DSIL);
+        var navUsB = new Point3d(navUsBB.X - culvert.Thickness.Tw_wall * Math.Sin(rightAngle), navUsBB.Y + culvert.Thickness.Tw_wall * Math.Cos(rightAngle), culvert.Elevation.DSIL);
 
         // With DS_Connection true the far section keeps full height; otherwise it is only 0.1
         // tall, so the wall top slopes down toward the end.
@@ -2136,9 +2136,9 @@ public static void CreateExitStructure(Culvert culvert)
         var faceOneOutlet = new Point3dCollection { navDsBB, navDsB, navDsT };
         Polyline3d pSection_FaceOneOutlet = new Polyline3d(Poly3dType.SimplePoly, faceOneOutlet, true);
 
-        DBObjectCollection dBObjectCollection10 = new DBObjectCollection();
-        pSection_FaceOneOutlet.Explode(dBObjectCollection10);
-        Region s1 = Region.CreateFromCurves(dBObjectCollection10)[0] as Region;
+        DBObjectCollection curves1 = new DBObjectCollection();
+        pSection_FaceOneOutlet.Explode(curves1);
+        Region s1 = Region.CreateFromCurves(curves1)[0] as Region;
 
         Solid3d t1 = new Solid3d();
         if (culvert.Type == CulvertType.Box)
@@ -2153,18 +2153,18 @@ public static void CreateExitStructure(Culvert culvert)
         r.BooleanOperation(BooleanOperationType.BoolUnite, t1);
 
         // Left wall at the end of the extent
-        double _num18 = culvert.Wall.SkewedDSLeftWallAngle * Math.PI / 180.0;
+        double leftAngle = culvert.Wall.SkewedDSLeftWallAngle * Math.PI / 180.0;
         double wallLeftDS = culvert.Wall.DSLeftWallLength;
 
-        double _num177 = culvert.Elevation.DSIL + culvert.Geometry.Rise + culvert.Thickness.Ts_top + culvert.Thickness.H_head;
+        double leftWallTop = culvert.Elevation.DSIL + culvert.Geometry.Rise + culvert.Thickness.Ts_top + culvert.Thickness.H_head;
 
         if (culvert.Type == CulvertType.Box)
         {
-            _num177 = culvert.Elevation.DSIL + culvert.Geometry.Rise + culvert.Thickness.Ts_top + culvert.Thickness.H_head;
+            leftWallTop = culvert.Elevation.DSIL + culvert.Geometry.Rise + culvert.Thickness.Ts_top + culvert.Thickness.H_head;
         }
         else if (culvert.Type == CulvertType.Pipe)
         {
-            _num177 = culvert.Elevation.DSIL + culvert.Geometry.Diameter + culvert.Thickness.Ts_pipe + culvert.Thickness.H_head;
+            leftWallTop = culvert.Elevation.DSIL + culvert.Geometry.Diameter + culvert.Thickness.Ts_pipe + culvert.Thickness.H_head;
         }
 
         // The left wall mirrors the right one: the perpendicular offset takes the opposite sign,
@@ -2172,17 +2172,17 @@ public static void CreateExitStructure(Culvert culvert)
         Point3d extLeft = culvert.Entities.CulvertExtent[3];
 
         var navDsBold = new Point3d(extLeft.X, extLeft.Y, culvert.Elevation.DSIL - PlusBottomDepth);
-        var navDsB2 = new Point3d(navDsBold.X + culvert.Thickness.Tw_wall * Math.Sin(_num18), navDsBold.Y - culvert.Thickness.Tw_wall * Math.Cos(_num18), culvert.Elevation.DSIL - PlusBottomDepth);
-        var navDsB22 = new Point3d(navDsB2.X, navDsB2.Y, _num177);
-        var navDsBold22 = new Point3d(extLeft.X, extLeft.Y, _num177);
+        var navDsB2 = new Point3d(navDsBold.X + culvert.Thickness.Tw_wall * Math.Sin(leftAngle), navDsBold.Y - culvert.Thickness.Tw_wall * Math.Cos(leftAngle), culvert.Elevation.DSIL - PlusBottomDepth);
+        var navDsB22 = new Point3d(navDsB2.X, navDsB2.Y, leftWallTop);
+        var navDsBold22 = new Point3d(extLeft.X, extLeft.Y, leftWallTop);
 
         var dss_DS2 = new Point3dCollection { navDsBold, navDsBold22, navDsB22, navDsB2 };
         Polyline3d pSection_DS2 = new Polyline3d(Poly3dType.SimplePoly, dss_DS2, true);
 
-        var navUsBBold = new Point3d(extLeft.X + wallLeftDS * Math.Cos(_num18), extLeft.Y + wallLeftDS * Math.Sin(_num18), culvert.Elevation.DSIL);
-        var navUsBB2 = new Point3d(navUsBBold.X + culvert.Thickness.Tw_wall * Math.Sin(_num18), navUsBBold.Y - culvert.Thickness.Tw_wall * Math.Cos(_num18), culvert.Elevation.DSIL);
+        var navUsBBold = new Point3d(extLeft.X + wallLeftDS * Math.Cos(leftAngle), extLeft.Y + wallLeftDS * Math.Sin(leftAngle), culvert.Elevation.DSIL);
+        var navUsBB2 = new Point3d(navUsBBold.X + culvert.Thickness.Tw_wall * Math.Sin(leftAngle), navUsBBold.Y - culvert.Thickness.Tw_wall * Math.Cos(leftAngle), culvert.Elevation.DSIL);
 
-        double _WzusBB22 = culvert.DS_Connection ? _num177 : culvert.Elevation.DSIL + 0.1;
+        double _WzusBB22 = culvert.DS_Connection ? leftWallTop : culvert.Elevation.DSIL + 0.1;
 
         var navUsBB22 = new Point3d(navUsBB2.X, navUsBB2.Y, _WzusBB22);
         var navUsBBold22 = new Point3d(navUsBBold.X, navUsBBold.Y, _WzusBB22);
@@ -2198,9 +2198,9 @@ public static void CreateExitStructure(Culvert culvert)
         var faceTwoOutlet = new Point3dCollection { navDsBold, navDsB2, navDsT2 };
         Polyline3d pSection_FaceTwoOutlet = new Polyline3d(Poly3dType.SimplePoly, faceTwoOutlet, true);
 
-        DBObjectCollection dBObjectCollection11 = new DBObjectCollection();
-        pSection_FaceTwoOutlet.Explode(dBObjectCollection11);
-        Region s2 = Region.CreateFromCurves(dBObjectCollection11)[0] as Region;
+        DBObjectCollection curves2 = new DBObjectCollection();
+        pSection_FaceTwoOutlet.Explode(curves2);
+        Region s2 = Region.CreateFromCurves(curves2)[0] as Region;
 
         Solid3d t2 = new Solid3d();
         if (culvert.Type == CulvertType.Box)
@@ -2227,9 +2227,9 @@ public static void CreateExitStructure(Culvert culvert)
         var floorOutlet = new Point3dCollection { BuildPcO1, BuildPcO2, BuildPcO3, BuildPcO4, BuildPcO, BuildPc };
         Polyline3d pSection_FaceTwoOutlet1 = new Polyline3d(Poly3dType.SimplePoly, floorOutlet, true);
 
-        DBObjectCollection dBObjectCollection12 = new DBObjectCollection();
-        pSection_FaceTwoOutlet1.Explode(dBObjectCollection12);
-        Region s3 = Region.CreateFromCurves(dBObjectCollection12)[0] as Region;
+        DBObjectCollection curves3 = new DBObjectCollection();
+        pSection_FaceTwoOutlet1.Explode(curves3);
+        Region s3 = Region.CreateFromCurves(curves3)[0] as Region;
 
         Solid3d t3 = new Solid3d();
         // The negative distance extrudes the floor against the region normal by Ts_floor.
@@ -2262,12 +2262,12 @@ public static void CreateExitStructure(Culvert culvert)
 /// </summary>
 public static void CreateEntranceStructure(Culvert culvert)
 {
-    double num21 = 0.0;
+    double PlusBottomDepth = 0.0;
     // Height of a wall's far end above the invert when US_Connection is false.
     double connGap = 0.1;
     LoftOptions loftOptions = new LoftOptions();
 
-    double num5 = culvert.Wall.SkewedUSLeftWallAngle * Math.PI / 180.0;
+    double leftAngle = culvert.Wall.SkewedUSLeftWallAngle * Math.PI / 180.0;
     double wallLeftUS = culvert.Wall.USLeftWallLength;
 
     double y = culvert.Elevation.USIL + culvert.Geometry.Rise + culvert.Thickness.Ts_top + culvert.Thickness.H_head;
@@ -2286,16 +2286,16 @@ public static void CreateEntranceStructure(Culvert culvert)
 
     // The left wall's section offsets by (−sin, +cos) of its angle, and its far end lies
     // WallLength along (cos, sin).
-    var navUsBB = new Point3d(extLeft.X, extLeft.Y, culvert.Elevation.USIL - num21);
-    var navUsB = new Point3d(navUsBB.X - culvert.Thickness.Tw_wall * Math.Sin(num5), navUsBB.Y + culvert.Thickness.Tw_wall * Math.Cos(num5), culvert.Elevation.USIL - num21);
+    var navUsBB = new Point3d(extLeft.X, extLeft.Y, culvert.Elevation.USIL - PlusBottomDepth);
+    var navUsB = new Point3d(navUsBB.X - culvert.Thickness.Tw_wall * Math.Sin(leftAngle), navUsBB.Y + culvert.Thickness.Tw_wall * Math.Cos(leftAngle), culvert.Elevation.USIL - PlusBottomDepth);
     var navUsF = new Point3d(navUsB.X, navUsB.Y, y);
     var navUsFF = new Point3d(navUsBB.X, navUsBB.Y, y);
 
     var faceOne = new Point3dCollection { navUsBB, navUsFF, navUsF, navUsB };
     Polyline3d pSection_FaceOne = new Polyline3d(Poly3dType.SimplePoly, faceOne, true);
 
-    var navUsBBb = new Point3d(extLeft.X + wallLeftUS * Math.Cos(num5), extLeft.Y + wallLeftUS * Math.Sin(num5), culvert.Elevation.USIL);
-    var navUsBb = new Point3d(navUsBBb.X - culvert.Thickness.Tw_wall * Math.Sin(num5), navUsBBb.Y + culvert.Thickness.Tw_wall * Math.Cos(num5), culvert.Elevation.USIL);
+    var navUsBBb = new Point3d(extLeft.X + wallLeftUS * Math.Cos(leftAngle), extLeft.Y + wallLeftUS * Math.Sin(leftAngle), culvert.Elevation.USIL);
+    var navUsBb = new Point3d(navUsBBb.X - culvert.Thickness.Tw_wall * Math.Sin(leftAngle), navUsBBb.Y + culvert.Thickness.Tw_wall * Math.Cos(leftAngle), culvert.Elevation.USIL);
 
     // Full height at the far end when connected, otherwise 0.1 above the invert.
     double _WzusEB22 = culvert.US_Connection ? y : culvert.Elevation.USIL + connGap;
@@ -2311,45 +2311,45 @@ public static void CreateEntranceStructure(Culvert culvert)
 
     // Foot triangle reaching Tw_wall toward +X from the left corner, raised to full height so the
     // wall meets the headwall.
-    var navUsT = new Point3d(extLeft.X + culvert.Thickness.Tw_wall, extLeft.Y, culvert.Elevation.USIL - num21);
+    var navUsT = new Point3d(extLeft.X + culvert.Thickness.Tw_wall, extLeft.Y, culvert.Elevation.USIL - PlusBottomDepth);
 
     var faceLeftEnd = new Point3dCollection { navUsBB, navUsB, navUsT };
     Polyline3d pSection_FaceLeftEnd = new Polyline3d(Poly3dType.SimplePoly, faceLeftEnd, true);
 
-    DBObjectCollection dBObjectCollection13 = new DBObjectCollection();
-    pSection_FaceLeftEnd.Explode(dBObjectCollection13);
-    Region region = Region.CreateFromCurves(dBObjectCollection13)[0] as Region;
+    DBObjectCollection curves1 = new DBObjectCollection();
+    pSection_FaceLeftEnd.Explode(curves1);
+    Region region = Region.CreateFromCurves(curves1)[0] as Region;
 
-    Solid3d t20 = new Solid3d();
+    Solid3d t1 = new Solid3d();
     if (culvert.Type == CulvertType.Box)
     {
-        t20.Extrude(region, culvert.Geometry.Rise + culvert.Thickness.Ts_top + culvert.Thickness.H_head, 0.0);
+        t1.Extrude(region, culvert.Geometry.Rise + culvert.Thickness.Ts_top + culvert.Thickness.H_head, 0.0);
     }
     else if (culvert.Type == CulvertType.Pipe)
     {
-        t20.Extrude(region, culvert.Geometry.Diameter + culvert.Thickness.Ts_pipe + culvert.Thickness.H_head, 0.0);
+        t1.Extrude(region, culvert.Geometry.Diameter + culvert.Thickness.Ts_pipe + culvert.Thickness.H_head, 0.0);
     }
 
-    w.BooleanOperation(BooleanOperationType.BoolUnite, t20);
+    w.BooleanOperation(BooleanOperationType.BoolUnite, t1);
 
     // Right wall
-    double _num18 = culvert.Wall.SkewedUSRightWallAngle * Math.PI / 180.0;
+    double rightAngle = culvert.Wall.SkewedUSRightWallAngle * Math.PI / 180.0;
     double wallRightUS = culvert.Wall.USRightWallLength;
 
     Point3d extRight = culvert.Entities.CulvertExtent[1];
 
-    var navUsB2 = new Point3d(extRight.X, extRight.Y, culvert.Elevation.USIL - num21);
+    var navUsB2 = new Point3d(extRight.X, extRight.Y, culvert.Elevation.USIL - PlusBottomDepth);
     // The right wall offsets by (+sin, −cos), mirroring the left wall, and its foot triangle
     // reaches Tw_wall toward −X.
-    var navUsBB2 = new Point3d(navUsB2.X + culvert.Thickness.Tw_wall * Math.Sin(_num18), navUsB2.Y - culvert.Thickness.Tw_wall * Math.Cos(_num18), culvert.Elevation.USIL - num21);
+    var navUsBB2 = new Point3d(navUsB2.X + culvert.Thickness.Tw_wall * Math.Sin(rightAngle), navUsB2.Y - culvert.Thickness.Tw_wall * Math.Cos(rightAngle), culvert.Elevation.USIL - PlusBottomDepth);
     var navUsFF2 = new Point3d(navUsBB2.X, navUsBB2.Y, y);
     var navUsF2 = new Point3d(navUsB2.X, navUsB2.Y, y);
 
     var faceThree = new Point3dCollection { navUsB2, navUsF2, navUsFF2, navUsBB2 };
     Polyline3d pSection_FaceThree = new Polyline3d(Poly3dType.SimplePoly, faceThree, true);
 
-    var navUsBB10 = new Point3d(extRight.X + wallRightUS * Math.Cos(_num18), extRight.Y + wallRightUS * Math.Sin(_num18), culvert.Elevation.USIL);
-    var navUsB10 = new Point3d(navUsBB10.X + culvert.Thickness.Tw_wall * Math.Sin(_num18), navUsBB10.Y - culvert.Thickness.Tw_wall * Math.Cos(_num18), culvert.Elevation.USIL);
+    var navUsBB10 = new Point3d(extRight.X + wallRightUS * Math.Cos(rightAngle), extRight.Y + wallRightUS * Math.Sin(rightAngle), culvert.Elevation.USIL);
+    var navUsB10 = new Point3d(navUsBB10.X + culvert.Thickness.Tw_wall * Math.Sin(rightAngle), navUsBB10.Y - culvert.Thickness.Tw_wall * Math.Cos(rightAngle), culvert.Elevation.USIL);
 
     double WzusB20 = culvert.US_Connection ? y : culvert.Elevation.USIL + connGap;
 
@@ -2359,29 +2359,29 @@ public static void CreateEntranceStructure(Culvert culvert)
     var faceFour = new Point3dCollection { navUsBB10, navUsFF10, navUsF10, navUsB10 };
     Polyline3d pSection_FaceFour = new Polyline3d(Poly3dType.SimplePoly, faceFour, true);
 
-    Solid3d m17 = new Solid3d();
-    m17.CreateLoftedSolid([pSection_FaceThree, pSection_FaceFour], [], null, loftOptions);
+    Solid3d w2 = new Solid3d();
+    w2.CreateLoftedSolid([pSection_FaceThree, pSection_FaceFour], [], null, loftOptions);
 
-    var navUsT2 = new Point3d(extRight.X - culvert.Thickness.Tw_wall, extRight.Y, culvert.Elevation.USIL - num21);
+    var navUsT2 = new Point3d(extRight.X - culvert.Thickness.Tw_wall, extRight.Y, culvert.Elevation.USIL - PlusBottomDepth);
 
     var faceRightEnd = new Point3dCollection { navUsB2, navUsBB2, navUsT2 };
     Polyline3d pSection_FaceRightEnd = new Polyline3d(Poly3dType.SimplePoly, faceRightEnd, true);
 
-    DBObjectCollection dBObjectCollection14 = new DBObjectCollection();
-    pSection_FaceRightEnd.Explode(dBObjectCollection14);
-    Region region2 = Region.CreateFromCurves(dBObjectCollection14)[0] as Region;
+    DBObjectCollection curves2 = new DBObjectCollection();
+    pSection_FaceRightEnd.Explode(curves2);
+    Region region2 = Region.CreateFromCurves(curves2)[0] as Region;
 
-    Solid3d t21 = new Solid3d();
+    Solid3d t2 = new Solid3d();
     if (culvert.Type == CulvertType.Box)
     {
-        t21.Extrude(region2, culvert.Geometry.Rise + culvert.Thickness.Ts_top + culvert.Thickness.H_head, 0.0);
+        t2.Extrude(region2, culvert.Geometry.Rise + culvert.Thickness.Ts_top + culvert.Thickness.H_head, 0.0);
     }
     else if (culvert.Type == CulvertType.Pipe)
     {
-        t21.Extrude(region2, culvert.Geometry.Diameter + culvert.Thickness.Ts_pipe + culvert.Thickness.H_head, 0.0);
+        t2.Extrude(region2, culvert.Geometry.Diameter + culvert.Thickness.Ts_pipe + culvert.Thickness.H_head, 0.0);
     }
 
-    m17.BooleanOperation(BooleanOperationType.BoolUnite, t21);
+    w2.BooleanOperation(BooleanOperationType.BoolUnite, t2);
 
     // Floor between the walls
     var BuildPs1 = new Point3d(extLeft.X, extLeft.Y, culvert.Elevation.USIL);
@@ -2395,16 +2395,16 @@ public static void CreateEntranceStructure(Culvert culvert)
     var floorInlet = new Point3dCollection { BuildPs1, BuildPs2, BuildPs3, BuildPs4, BuildPs5, BuildPs6 };
     Polyline3d pSection_FloorInlet = new Polyline3d(Poly3dType.SimplePoly, floorInlet, true);
 
-    DBObjectCollection dBObjectCollection15 = new DBObjectCollection();
-    pSection_FloorInlet.Explode(dBObjectCollection15);
-    Region region3 = Region.CreateFromCurves(dBObjectCollection15)[0] as Region;
+    DBObjectCollection curves3 = new DBObjectCollection();
+    pSection_FloorInlet.Explode(curves3);
+    Region region3 = Region.CreateFromCurves(curves3)[0] as Region;
 
-    Solid3d t22 = new Solid3d();
-    t22.Extrude(region3, -culvert.Thickness.Ts_floor, 0.0);
+    Solid3d t3 = new Solid3d();
+    t3.Extrude(region3, -culvert.Thickness.Ts_floor, 0.0);
 
     culvert.Components.WallUsLeft = w;
-    culvert.Components.WallUsRight = m17;
-    culvert.Components.FloorUs = t22;
+    culvert.Components.WallUsRight = w2;
+    culvert.Components.FloorUs = t3;
     // The stored wall, face and floor solids themselves are passed here, not clones as in the exit
     // step.
     culvert.Components.EntranceBody.BooleanOperation(BooleanOperationType.BoolUnite, culvert.Components.WallUsLeft);
@@ -2423,7 +2423,7 @@ public static void CreateEntranceStructure(Culvert culvert)
 /// </summary>
 public static void RotateAndMoveCulvertManual(Culvert culvert)
 {
-    List<Entity> list11 = new List<Entity>();
+    List<Entity> bodies = new List<Entity>();
 
     // Arrow offset along local Y. Example: TotalLength 40 gives 30, so arrows sit at +30, 0 and
     // −30, beyond each end and at the center.
@@ -2442,15 +2442,15 @@ public static void RotateAndMoveCulvertManual(Culvert culvert)
     {
         culvert.Components.CulvertBody.BooleanOperation(BooleanOperationType.BoolUnite, culvert.Components.EntranceBody);
         culvert.Components.CulvertBody.BooleanOperation(BooleanOperationType.BoolUnite, culvert.Components.ExitBody);
-        list11 = new List<Entity> { culvert.Components.CulvertBody };
+        bodies = new List<Entity> { culvert.Components.CulvertBody };
     }
     else
     {
-        list11 = new List<Entity> { culvert.Components.CulvertBody, culvert.Components.EntranceBody, culvert.Components.ExitBody };
+        bodies = new List<Entity> { culvert.Components.CulvertBody, culvert.Components.EntranceBody, culvert.Components.ExitBody };
     }
 
-    var rotResult = CulvertHelpers.RotateManualEntitiesToMatchVector(list11, dummyVector, culvertVector, new Point3d(0, 0, 0), culvert.Geometry.SkewOut);
-    var list8 = rotResult.Item1;
+    var rotResult = CulvertHelpers.RotateManualEntitiesToMatchVector(bodies, dummyVector, culvertVector, new Point3d(0, 0, 0), culvert.Geometry.SkewOut);
+    var rotatedBodies = rotResult.Item1;
 
     // The arrows are already turned onto DummyVector by CreateFlowArrowLocal; this second turn
     // takes them onto CulvertVector.
@@ -2460,16 +2460,16 @@ public static void RotateAndMoveCulvertManual(Culvert culvert)
         culvert.Entities.CulvertVector,
         new Point3d(0, 0, 0)
     );
-    var list9 = rotArrows.Item1;
+    var rotatedArrows = rotArrows.Item1;
 
-    List<Entity> list10 = new List<Entity>();
-    list10.AddRange(list8);
-    list10.AddRange(list9);
+    List<Entity> allEntities = new List<Entity>();
+    allEntities.AddRange(rotatedBodies);
+    allEntities.AddRange(rotatedArrows);
 
     // Solids and arrows share one move from the origin to the center point, so they stay aligned.
-    List<Entity> list7 = CulvertHelpers.MoveMultiEntitiesByPoints(list10, new Point3d(0, 0, 0), culvert.Entities.CulvertCenterPoint);
+    List<Entity> movedEntities = CulvertHelpers.MoveMultiEntitiesByPoints(allEntities, new Point3d(0, 0, 0), culvert.Entities.CulvertCenterPoint);
 
-    culvert.Components.FinalCulvert = list7;
+    culvert.Components.FinalCulvert = movedEntities;
 }
 
 /// <summary>
@@ -2485,7 +2485,7 @@ public static void RotateAndMoveCulvertAutomatic(Culvert culvert)
     Entity az  = CreateFlowArrowLocal(culvert, 1.5, 0.15, 0);
     Entity ast = CreateFlowArrowLocal(culvert, 1.5, 0.15, 0 - sz);
 
-    List<Entity> list11;
+    List<Entity> bodies;
 
     if (culvert.Continous)
     {
@@ -2494,11 +2494,11 @@ public static void RotateAndMoveCulvertAutomatic(Culvert culvert)
         culvert.Components.CulvertBody
             .BooleanOperation(BooleanOperationType.BoolUnite, culvert.Components.ExitBody);
 
-        list11 = [culvert.Components.CulvertBody];
+        bodies = [culvert.Components.CulvertBody];
     }
     else
     {
-        list11 = [
+        bodies = [
             culvert.Components.CulvertBody,
             culvert.Components.EntranceBody,
             culvert.Components.ExitBody
@@ -2506,7 +2506,7 @@ public static void RotateAndMoveCulvertAutomatic(Culvert culvert)
     }
 
     var rotResult = CulvertHelpers.RotateEntitiesToMatchVector(
-        list11,
+        bodies,
         culvert.Entities.DummyVector,
         culvert.Entities.NormalVector,
         new Point3d(0, 0, 0)
@@ -2525,13 +2525,13 @@ public static void RotateAndMoveCulvertAutomatic(Culvert culvert)
     finalAll.AddRange(combinedEntities);
     finalAll.AddRange(rotatedArrows);
 
-    List<Entity> list7 = CulvertHelpers.MoveMultiEntitiesByPoints(
+    List<Entity> movedEntities = CulvertHelpers.MoveMultiEntitiesByPoints(
         finalAll,
         new Point3d(0, 0, 0),
         culvert.Entities.CulvertCenterPoint
     );
 
-    culvert.Components.FinalCulvert = list7;
+    culvert.Components.FinalCulvert = movedEntities;
 }
 #endregion
 
