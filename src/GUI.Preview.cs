@@ -225,10 +225,10 @@ public partial class GUI : Form {
 
         // The wing wall angles are entered in degrees and converted to radians for Math.Cos and
         // Math.Sin.
-        var angle1 = ReadDouble(dsRightWallAngleBox, 30) * 3.141592653589793 / 180.0;
-        var angle2 = ReadDouble(dsLeftWallAngleBox, 30) * 3.141592653589793 / 180.0;
-        var angle3 = ReadDouble(usRightWallAngleBox, 30) * 3.141592653589793 / 180.0;
-        var angle4 = ReadDouble(usLeftWallAngleBox, 30) * 3.141592653589793 / 180.0;
+        var angle1 = ReadDouble(dsRightWallAngleBox, 30) * Math.PI / 180.0;
+        var angle2 = ReadDouble(dsLeftWallAngleBox, 30) * Math.PI / 180.0;
+        var angle3 = ReadDouble(usRightWallAngleBox, 30) * Math.PI / 180.0;
+        var angle4 = ReadDouble(usLeftWallAngleBox, 30) * Math.PI / 180.0;
         var length1 = Math.Max(0, ReadDouble(dsRightWallLengthBox, 0));
         var length2 = Math.Max(0, ReadDouble(dsLeftWallLengthBox, 0));
         var length3 = Math.Max(0, ReadDouble(usRightWallLengthBox, 0));
