@@ -654,18 +654,18 @@ namespace CulvertBuilder
             culvert.Thickness.Gap_ext = th.Gap_ext;
             culvert.Thickness.Gap_int = th.Gap_int;
 
-            if (sideWallBox != null) sideWallBox.Text = FormatInvariantText(th.Tw_ext);
-            if (cellGapBox != null) cellGapBox.Text = FormatInvariantText(th.Tw_int);
-            if (topSlabBox != null) topSlabBox.Text = FormatInvariantText(th.Ts_top);
-            if (bottomSlabBox != null) bottomSlabBox.Text = FormatInvariantText(th.Ts_bottom);
-            if (pipeWallBox != null) pipeWallBox.Text = FormatInvariantText(th.Ts_pipe);
-            if (floorThicknessBox != null) floorThicknessBox.Text = FormatInvariantText(th.Ts_floor);
-            if (headwallThicknessBox != null) headwallThicknessBox.Text = FormatInvariantText(th.Ts_head);
-            if (headwallHeightBox != null) headwallHeightBox.Text = FormatInvariantText(th.H_head);
-            if (keyDepthBox != null) keyDepthBox.Text = FormatInvariantText(th.KeyDepth);
-            if (wingWallThicknessBox != null) wingWallThicknessBox.Text = FormatInvariantText(th.Tw_wall);
-            if (outerGapBox != null) outerGapBox.Text = FormatInvariantText(th.Gap_ext);
-            if (pipeGapBox != null) pipeGapBox.Text = FormatInvariantText(th.Gap_int);
+            if (sideWallBox != null) sideWallBox.Text = FormatInvariant(th.Tw_ext);
+            if (cellGapBox != null) cellGapBox.Text = FormatInvariant(th.Tw_int);
+            if (topSlabBox != null) topSlabBox.Text = FormatInvariant(th.Ts_top);
+            if (bottomSlabBox != null) bottomSlabBox.Text = FormatInvariant(th.Ts_bottom);
+            if (pipeWallBox != null) pipeWallBox.Text = FormatInvariant(th.Ts_pipe);
+            if (floorThicknessBox != null) floorThicknessBox.Text = FormatInvariant(th.Ts_floor);
+            if (headwallThicknessBox != null) headwallThicknessBox.Text = FormatInvariant(th.Ts_head);
+            if (headwallHeightBox != null) headwallHeightBox.Text = FormatInvariant(th.H_head);
+            if (keyDepthBox != null) keyDepthBox.Text = FormatInvariant(th.KeyDepth);
+            if (wingWallThicknessBox != null) wingWallThicknessBox.Text = FormatInvariant(th.Tw_wall);
+            if (outerGapBox != null) outerGapBox.Text = FormatInvariant(th.Gap_ext);
+            if (pipeGapBox != null) pipeGapBox.Text = FormatInvariant(th.Gap_int);
         }
 
         /// <summary>
@@ -724,7 +724,7 @@ namespace CulvertBuilder
         /// <summary>
         /// Handles Escape the same way as HandleEscapeCheck but leaves the radio buttons untouched.
         /// </summary>
-        private void FormatThickness(object sender, KeyEventArgs e)
+        private void ClearListSelectionOnEscape(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Escape)
             {

@@ -37,12 +37,10 @@ namespace CulvertBuilder
 
         /// <summary>
         /// F3 with the invariant culture always gives three decimals and a period separator, so
-        /// 2.34567 becomes "2.346"; FormatInvariantText produces the same output.
+        /// 2.34567 becomes "2.346".
         /// </summary>
         internal static string FormatInvariant(double value) =>
             value.ToString("F3", CultureInfo.InvariantCulture);
-
-        internal static string FormatInvariantText(double value) => value.ToString("F3", CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Returns the text after the first '=' of the first entry whose part before it equals key

@@ -207,7 +207,7 @@ namespace CulvertBuilder
             createButton.Enabled = true;
             KeyPreview = true;
             KeyDown += HandleEscapeCheck;
-            CreatedCulvertsList.KeyDown += FormatThickness;
+            CreatedCulvertsList.KeyDown += ClearListSelectionOnEscape;
             // The timer is only created and wired here; once started, it ticks every 250 ms.
             refreshTimer = new Timer();
             refreshTimer.Interval = 250;

@@ -420,7 +420,7 @@ namespace CulvertBuilder
         {
             // Snapshot of the list box text in display order. The label placement below reads this
             // snapshot, not the list box.
-            SetLastSelectedLayout((IReadOnlyList<string>)lbSelected.Items.Cast<object>().Select(x => x.ToString()).ToList());
+            SetLastSelectedLayout(lbSelected.Items.Cast<object>().Select(x => x.ToString()).ToList());
             Document doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null)
             {
@@ -1476,7 +1476,7 @@ namespace CulvertBuilder
         /// </summary>
         private void BtnSchemaLoadLastSelection_Click(object sender, EventArgs e)
         {
-            SetLastSelectedTableLayout((IReadOnlyList<string>)lbSchemaSelected.Items.Cast<object>().Select(x => x.ToString()).ToList());
+            SetLastSelectedTableLayout(lbSchemaSelected.Items.Cast<object>().Select(x => x.ToString()).ToList());
             Document doc = Application.DocumentManager.MdiActiveDocument;
             if (doc != null)
             {
