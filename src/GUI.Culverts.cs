@@ -72,13 +72,13 @@ namespace CulvertBuilder
              Name: LocalizedStrings.cm(325716090))
                 };
 
-                foreach (var streamobj in requiredObjects)
+                foreach (var required in requiredObjects)
                 {
-                    if (streamobj.Entity == null)
+                    if (required.Entity == null)
                     {
                         MessageBox.Show(
                             LocalizedStrings.cm(325716052) +
-                            streamobj.Name +
+                            required.Name +
                             LocalizedStrings.cm(325716357),
                             LocalizedStrings.cm(325716457),
                             MessageBoxButtons.OK,
@@ -283,12 +283,12 @@ namespace CulvertBuilder
                 RefreshStatusLabels();
                 return;
             }
-            var streamName = CreatedCulvertsList.SelectedItem?.ToString();
-            if (!string.IsNullOrEmpty(streamName))
+            var selectedName = CreatedCulvertsList.SelectedItem?.ToString();
+            if (!string.IsNullOrEmpty(selectedName))
             {
                 // Selecting by the user passes true, while the reselection after a list rebuild
                 // passes false.
-                LoadCulvertIntoGui(streamName, true);
+                LoadCulvertIntoGui(selectedName, true);
             }
             nameStatusLabel.Text = string.Empty;
             nameBox.ReadOnly = false;
