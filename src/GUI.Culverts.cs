@@ -669,7 +669,7 @@ namespace CulvertBuilder
         }
 
         /// <summary>
-        /// The connection, box and pipe groups are enabled only when autoModeRadio is checked, and
+        /// The thickness, box and pipe groups are enabled only when autoModeRadio is checked, and
         /// the box or pipe group also needs its own type to be selected. The non-short-circuit
         /// &amp; gives the same result as &amp;&amp; for these bool values.
         /// </summary>
@@ -683,8 +683,8 @@ namespace CulvertBuilder
             bool isAdvancedSelected = autoModeRadio?.Checked == true;
 
             //共通項目の有効/無効
-            if (connectionGroup != null)
-                connectionGroup.Enabled = isAdvancedSelected;
+            if (thicknessGroup != null)
+                thicknessGroup.Enabled = isAdvancedSelected;
 
             // Boxサブ項目の有効/無効
             if (boxGroup != null)
@@ -801,8 +801,8 @@ namespace CulvertBuilder
         {
             if (advancedPrepRadio.Checked)
             {
-                chamferGroup.Enabled = false;
-                chamferWidthLabel.Enabled = false;
+                parametersGroup.Enabled = false;
+                wallLengthLabel.Enabled = false;
                 dsRightWallLengthBox.Enabled = false;
                 dsLeftWallLengthBox.Enabled = false;
                 usRightWallLengthBox.Enabled = false;
@@ -813,8 +813,8 @@ namespace CulvertBuilder
 
             if (basicPrepRadio.Checked)
             {
-                chamferGroup.Enabled = true;
-                chamferWidthLabel.Enabled = true;
+                parametersGroup.Enabled = true;
+                wallLengthLabel.Enabled = true;
                 dsRightWallLengthBox.Enabled = true;
                 dsLeftWallLengthBox.Enabled = true;
                 usRightWallLengthBox.Enabled = true;
@@ -833,8 +833,8 @@ namespace CulvertBuilder
             if (((RadioButton)sender).Checked)
             {
                 culvert.PrepMode = Culvert.PreparationMode.Automatic;
-                chamferGroup.Enabled = false;
-                chamferWidthLabel.Enabled = false;
+                parametersGroup.Enabled = false;
+                wallLengthLabel.Enabled = false;
                 dsRightWallLengthBox.Enabled = false;
                 dsLeftWallLengthBox.Enabled = false;
                 usRightWallLengthBox.Enabled = false;
@@ -849,8 +849,8 @@ namespace CulvertBuilder
             if (((RadioButton)sender).Checked)
             {
                 culvert.PrepMode = Culvert.PreparationMode.Manual;
-                chamferGroup.Enabled = true;
-                chamferWidthLabel.Enabled = true;
+                parametersGroup.Enabled = true;
+                wallLengthLabel.Enabled = true;
                 dsRightWallLengthBox.Enabled = true;
                 dsLeftWallLengthBox.Enabled = true;
                 usRightWallLengthBox.Enabled = true;

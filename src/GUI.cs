@@ -65,8 +65,8 @@ namespace CulvertBuilder
         private System.Windows.Forms.RadioButton boxRadio;
         private System.Windows.Forms.RadioButton pipeRadio;
         private System.Windows.Forms.Label pipeDiameterLabel;
-        private System.Windows.Forms.Label boxWidthLabel;
-        private System.Windows.Forms.Label boxHeightLabel;
+        private System.Windows.Forms.Label riseLabel;
+        private System.Windows.Forms.Label spanLabel;
         private System.Windows.Forms.TextBox riseBox;
         private System.Windows.Forms.TextBox spanBox;
         private System.Windows.Forms.TextBox cellCountBox;
@@ -92,7 +92,7 @@ namespace CulvertBuilder
         private System.Windows.Forms.GroupBox pipeGroup;
         private System.Windows.Forms.TextBox pipeGapBox;
         private System.Windows.Forms.Label pipeCountLabel;
-        private System.Windows.Forms.GroupBox connectionGroup;
+        private System.Windows.Forms.GroupBox thicknessGroup;
         private System.Windows.Forms.Label skewLabel;
         private System.Windows.Forms.TextBox wingWallThicknessBox;
         private System.Windows.Forms.Label angleLabel;
@@ -103,7 +103,7 @@ namespace CulvertBuilder
         private System.Windows.Forms.TextBox keyDepthBox;
         private System.Windows.Forms.Label elevationLabel;
         private System.Windows.Forms.TextBox outerGapBox;
-        private System.Windows.Forms.GroupBox outletGroup;
+        private System.Windows.Forms.GroupBox wingWallGroup;
         private System.Windows.Forms.TextBox usLeftWallAngleBox;
         private System.Windows.Forms.Label outletWidthLabel;
         private System.Windows.Forms.TextBox usRightWallAngleBox;
@@ -149,11 +149,11 @@ namespace CulvertBuilder
         private System.Windows.Forms.TextBox usRightWallLengthBox;
         private System.Windows.Forms.TextBox dsLeftWallLengthBox;
         private System.Windows.Forms.TextBox dsRightWallLengthBox;
-        private System.Windows.Forms.Label chamferWidthLabel;
-        private System.Windows.Forms.Label chamferHeightLabel;
+        private System.Windows.Forms.Label wallLengthLabel;
+        private System.Windows.Forms.Label wallAngleLabel;
         private System.Windows.Forms.Label flowLabel;
         private System.Windows.Forms.Label velocityLabel;
-        private System.Windows.Forms.GroupBox chamferGroup;
+        private System.Windows.Forms.GroupBox parametersGroup;
         private System.Windows.Forms.TextBox usInvertBox;
         private System.Windows.Forms.TextBox dsInvertBox;
         private System.Windows.Forms.TextBox lengthBox;
@@ -689,8 +689,8 @@ namespace CulvertBuilder
         private void OnPipeModeSelected(object sender, EventArgs e)
         {
             culvert.Type = Culvert.CulvertType.Pipe; spanBox?.Clear(); riseBox?.Clear();
-            boxHeightLabel.Enabled = false; spanBox.Enabled = false;
-            boxWidthLabel.Enabled = false; riseBox.Enabled = false;
+            spanLabel.Enabled = false; spanBox.Enabled = false;
+            riseLabel.Enabled = false; riseBox.Enabled = false;
             pipeDiameterLabel.Enabled = true; diameterBox.Enabled = true;
             if (autoModeRadio.Checked) { boxGroup.Enabled = false; pipeGroup.Enabled = true; }
             // Chamfers are a box-only option, so the checkbox is disabled and unchecked for pipes.
@@ -700,8 +700,8 @@ namespace CulvertBuilder
         private void OnBoxModeSelected(object sender, EventArgs e)
         {
             culvert.Type = Culvert.CulvertType.Box; diameterBox?.Clear();
-            boxHeightLabel.Enabled = true; spanBox.Enabled = true;
-            boxWidthLabel.Enabled = true; riseBox.Enabled = true;
+            spanLabel.Enabled = true; spanBox.Enabled = true;
+            riseLabel.Enabled = true; riseBox.Enabled = true;
             pipeDiameterLabel.Enabled = false; diameterBox.Enabled = false;
             if (autoModeRadio.Checked) { boxGroup.Enabled = true; pipeGroup.Enabled = false; }
             // Re-enabled for box but left unchecked, so the user must tick it again.
@@ -709,12 +709,12 @@ namespace CulvertBuilder
         }
 
         /// <summary>
-        /// Disables the connection, box and pipe groups every time this handler runs, even on
+        /// Disables the thickness, box and pipe groups every time this handler runs, even on
         /// uncheck. The rest runs only when the daylight radio ends up checked.
         /// </summary>
         private void OnDaylightOnlyChecked(object sender, EventArgs e)
         {
-            connectionGroup.Enabled = false;
+            thicknessGroup.Enabled = false;
             boxGroup.Enabled = false;
             pipeGroup.Enabled = false;
             if (daylightModeRadio != null && daylightModeRadio.Checked)
@@ -727,12 +727,12 @@ namespace CulvertBuilder
         }
 
         /// <summary>
-        /// Re-enables the connection group and the group matching the chosen type. Box takes
+        /// Re-enables the thickness group and the group matching the chosen type. Box takes
         /// precedence, and with neither radio checked both groups keep their current state.
         /// </summary>
         private void OnPreparationModeChanged(object sender, EventArgs e)
         {
-            connectionGroup.Enabled = true;
+            thicknessGroup.Enabled = true;
             if (boxRadio.Checked) { boxGroup.Enabled = true; pipeGroup.Enabled = false; return; }
             if (pipeRadio.Checked) { boxGroup.Enabled = false; pipeGroup.Enabled = true; }
         }
