@@ -182,7 +182,7 @@ namespace CulvertBuilder.Tests
         }
 
         public static T Open<T>() where T : Form =>
-            System.Windows.Forms.Application.OpenForms.OfType<T>().LastOrDefault();
+            System.Windows.Forms.Application.OpenForms.OfType<T>().LastOrDefault(form => !form.IsDisposed);
 
         /// <summary>The form's controls of type T, at any depth.</summary>
         public static System.Collections.Generic.IEnumerable<T> Controls<T>(Control parent) where T : Control =>
