@@ -372,9 +372,9 @@ namespace CulvertBuilder
         private Button btnMoveUp;
         private ListBox lbSelected;
         private ListBox lbAvailable;
-        private Button btnLoadLastSelection;
+        private Button btnApply;
         private Button btnSave;
-        private Button btnSchemaLoadLastSelection;
+        private Button btnSchemaApply;
         private Button btnSchemaMoveDown;
         private Button btnSchemaMoveUp;
         private ListBox lbSchemaSelected;
@@ -416,7 +416,7 @@ namespace CulvertBuilder
         /// every culvert leader in model space. The remembered layout is set before the document
         /// check, so it changes even when no drawing is open.
         /// </summary>
-        private void BtnLoadLastSelection_Click(object sender, EventArgs e)
+        private void BtnApply_Click(object sender, EventArgs e)
         {
             // Snapshot of the list box text in display order. The label placement below reads this
             // snapshot, not the list box.
@@ -857,8 +857,8 @@ namespace CulvertBuilder
         {
             try
             {
-                BtnLoadLastSelection_Click(btnLoadLastSelection, EventArgs.Empty);
-                BtnSchemaLoadLastSelection_Click(btnSchemaLoadLastSelection, EventArgs.Empty);
+                BtnApply_Click(btnApply, EventArgs.Empty);
+                BtnSchemaApply_Click(btnSchemaApply, EventArgs.Empty);
             }
             finally
             {
@@ -921,10 +921,10 @@ namespace CulvertBuilder
                 btnSave.Click -= BtnSave_Click;
                 btnSave.Click += BtnSave_Click;
             }
-            if (btnLoadLastSelection != null)
+            if (btnApply != null)
             {
-                btnLoadLastSelection.Click -= BtnLoadLastSelection_Click;
-                btnLoadLastSelection.Click += BtnLoadLastSelection_Click;
+                btnApply.Click -= BtnApply_Click;
+                btnApply.Click += BtnApply_Click;
             }
             if (lbAvailable != null)
             {
@@ -956,10 +956,10 @@ namespace CulvertBuilder
                 lbSchemaSelected.KeyDown -= LbSchemaSelected_KeyDown;
                 lbSchemaSelected.KeyDown += LbSchemaSelected_KeyDown;
             }
-            if (btnSchemaLoadLastSelection != null)
+            if (btnSchemaApply != null)
             {
-                btnSchemaLoadLastSelection.Click -= BtnSchemaLoadLastSelection_Click;
-                btnSchemaLoadLastSelection.Click += BtnSchemaLoadLastSelection_Click;
+                btnSchemaApply.Click -= BtnSchemaApply_Click;
+                btnSchemaApply.Click += BtnSchemaApply_Click;
             }
             if (btnSchemaMoveUp != null)
             {
@@ -1474,7 +1474,7 @@ namespace CulvertBuilder
         /// Apply for the table tab: remembers the selected columns, then saves them to the drawing
         /// under a document lock. With no open drawing, only the remembered list changes.
         /// </summary>
-        private void BtnSchemaLoadLastSelection_Click(object sender, EventArgs e)
+        private void BtnSchemaApply_Click(object sender, EventArgs e)
         {
             SetLastSelectedTableLayout(lbSchemaSelected.Items.Cast<object>().Select(x => x.ToString()).ToList());
             Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -1793,7 +1793,7 @@ namespace CulvertBuilder
             ComponentResourceManager resources = new ComponentResourceManager(typeof(Style_Manager));
             tabControl = new TabControl();
             tabLayout = new TabPage();
-            btnLoadLastSelection = new Button();
+            btnApply = new Button();
             grpLeaderStyle = new GroupBox();
             lblTextStyle = new Label();
             cmbTextStyle = new ComboBox();
@@ -1816,7 +1816,7 @@ namespace CulvertBuilder
             btnMoveUp = new Button();
             btnMoveDown = new Button();
             tabSchema = new TabPage();
-            btnSchemaLoadLastSelection = new Button();
+            btnSchemaApply = new Button();
             grpSchemaFields = new GroupBox();
             btnSchemaMoveAllLeft = new Button();
             btnSchemaMoveDown = new Button();
@@ -1850,7 +1850,7 @@ namespace CulvertBuilder
             // 
             // tabLayout
             // 
-            tabLayout.Controls.Add(btnLoadLastSelection);
+            tabLayout.Controls.Add(btnApply);
             tabLayout.Controls.Add(grpLeaderStyle);
             tabLayout.Controls.Add(grpLayoutFields);
             tabLayout.Location = new Point(4, 29);
@@ -1862,16 +1862,16 @@ namespace CulvertBuilder
             tabLayout.Text = "Leader layout";
             tabLayout.UseVisualStyleBackColor = true;
             // 
-            // btnLoadLastSelection
+            // btnApply
             // 
-            btnLoadLastSelection.Location = new Point(205, 448);
-            btnLoadLastSelection.Margin = new Padding(3, 4, 3, 4);
-            btnLoadLastSelection.Name = "btnLoadLastSelection";
-            btnLoadLastSelection.Size = new Size(86, 31);
-            btnLoadLastSelection.TabIndex = 4;
-            btnLoadLastSelection.Text = "Apply";
-            btnLoadLastSelection.UseVisualStyleBackColor = true;
-            btnLoadLastSelection.Click += BtnLoadLastSelection_Click;
+            btnApply.Location = new Point(205, 448);
+            btnApply.Margin = new Padding(3, 4, 3, 4);
+            btnApply.Name = "btnApply";
+            btnApply.Size = new Size(86, 31);
+            btnApply.TabIndex = 4;
+            btnApply.Text = "Apply";
+            btnApply.UseVisualStyleBackColor = true;
+            btnApply.Click += BtnApply_Click;
             // 
             // grpLeaderStyle
             // 
@@ -2099,7 +2099,7 @@ namespace CulvertBuilder
             // 
             // tabSchema
             // 
-            tabSchema.Controls.Add(btnSchemaLoadLastSelection);
+            tabSchema.Controls.Add(btnSchemaApply);
             tabSchema.Controls.Add(grpSchemaFields);
             tabSchema.Location = new Point(4, 29);
             tabSchema.Margin = new Padding(3, 4, 3, 4);
@@ -2110,16 +2110,16 @@ namespace CulvertBuilder
             tabSchema.Text = "Table layout";
             tabSchema.UseVisualStyleBackColor = true;
             // 
-            // btnSchemaLoadLastSelection
+            // btnSchemaApply
             // 
-            btnSchemaLoadLastSelection.Location = new Point(205, 448);
-            btnSchemaLoadLastSelection.Margin = new Padding(3, 4, 3, 4);
-            btnSchemaLoadLastSelection.Name = "btnSchemaLoadLastSelection";
-            btnSchemaLoadLastSelection.Size = new Size(86, 31);
-            btnSchemaLoadLastSelection.TabIndex = 10;
-            btnSchemaLoadLastSelection.Text = "Apply";
-            btnSchemaLoadLastSelection.UseVisualStyleBackColor = true;
-            btnSchemaLoadLastSelection.Click += BtnSchemaLoadLastSelection_Click;
+            btnSchemaApply.Location = new Point(205, 448);
+            btnSchemaApply.Margin = new Padding(3, 4, 3, 4);
+            btnSchemaApply.Name = "btnSchemaApply";
+            btnSchemaApply.Size = new Size(86, 31);
+            btnSchemaApply.TabIndex = 10;
+            btnSchemaApply.Text = "Apply";
+            btnSchemaApply.UseVisualStyleBackColor = true;
+            btnSchemaApply.Click += BtnSchemaApply_Click;
             // 
             // grpSchemaFields
             // 

@@ -53,10 +53,10 @@ namespace CulvertBuilder.Tests
                 var manager = Open();
                 manager.SetLayout(new[] { "barrels", "length" });
                 Host.Field<NumericUpDown>(manager, "nudTextHeight").Value = 5;
-                Host.Click(manager, "btnLoadLastSelection");
+                Host.Click(manager, "btnApply");
                 Host.Field<TabControl>(manager, "tabControl").SelectedIndex = 1;
                 manager.SetTableLayout(new[] { "barrels", "cover" });
-                Host.Click(manager, "btnSchemaLoadLastSelection");
+                Host.Click(manager, "btnSchemaApply");
                 manager.Close();
 
                 var leaders = Host.Entities(doc).OfType<MLeader>().ToList();
@@ -95,7 +95,7 @@ namespace CulvertBuilder.Tests
                 }
 
                 var manager = Open();
-                Host.Click(manager, "btnLoadLastSelection");
+                Host.Click(manager, "btnApply");
                 manager.Close();
 
                 Assert.StartsWith("Bridge 7\nsize: 2 x 3000 x 1500\n", Host.Entities(doc).OfType<MLeader>().Single().MText.Text);
@@ -109,7 +109,7 @@ namespace CulvertBuilder.Tests
             {
                 var doc = Host.NewDrawing();
                 var manager = Open();
-                Host.Click(manager, "btnLoadLastSelection");
+                Host.Click(manager, "btnApply");
                 Assert.Contains("Updated 0 culvert leader(s)", Host.Output.ToString());
 
                 var gui = Host.CulvertWindow();
@@ -120,7 +120,7 @@ namespace CulvertBuilder.Tests
                     tr.GetObject(leader.ObjectId, OpenMode.ForWrite).Erase(true);
                     tr.Commit();
                 }
-                Host.Click(manager, "btnLoadLastSelection");
+                Host.Click(manager, "btnApply");
                 manager.Close();
 
                 Assert.Contains("Updated 1 culvert leader(s)", Host.Output.ToString());
