@@ -292,8 +292,8 @@ namespace CulvertBuilder
             }
             nameStatusLabel.Text = string.Empty;
             nameBox.ReadOnly = false;
-            // Create stays disabled while a listed culvert is loaded; Delete is enabled only when
-            // hasPendingChanges is false.
+            // Create stays disabled while a listed culvert is loaded; Change Parameters is enabled only
+            // when hasPendingChanges is false.
             createButton.Enabled = false;
 
             changeParametersButton.Enabled = !hasPendingChanges;
@@ -747,8 +747,8 @@ namespace CulvertBuilder
 
         /// <summary>
         /// Entering edit mode allows a single selection with no check-on-click and disables
-        /// refreshing and road-edge picking. Leaving it resets the inputs first and then returns
-        /// the list to checking only. Either way, hasPendingChanges is cleared.
+        /// delete-checked, the table and check-all. Leaving it resets the inputs first and then
+        /// returns the list to checking only. Either way, hasPendingChanges is cleared.
         /// </summary>
         private void SetEditMode(bool isEditMode)
         {
@@ -859,7 +859,7 @@ namespace CulvertBuilder
                 RefreshStatusLabels();
 
                 // Switching to manual while a listed culvert is selected in edit mode clears the
-                // pending-changes flag and enables Delete again.
+                // pending-changes flag and enables Change Parameters again.
                 if (hasPendingChanges && lockCheck.Checked && CreatedCulvertsList.SelectedIndex >= 0)
                 {
                     hasPendingChanges = false;

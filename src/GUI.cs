@@ -304,8 +304,8 @@ namespace CulvertBuilder
             // case.
             int count = CreatedCulvertsList.Items.Count;
 
-            // Unlimited: Create is always on, Delete is on only with a selected entry, and the
-            // warning flag is cleared.
+            // Unlimited: Create is always on, Change Parameters is on only with a selected entry, and
+            // the warning flag is cleared.
             if (licenseLimit == int.MaxValue)
             {
                 createButton.Enabled = true;
